@@ -1,0 +1,36 @@
+using UnityEngine;
+
+public class Controller : MonoBehaviour
+{
+    public float playerSpeed = 5.0f;
+    public float jumpHeight = 1.0f;
+    public float gravityValue = -4.9f;
+
+    public CharacterController controller;
+    public Vector3 playerVelocity;
+
+    private void Start()
+    {
+        controller = gameObject.AddComponent<CharacterController>();
+    }
+
+    void Update()
+    {
+        Vector3 tankSpeed = new Vector3(Input.GetAxis("Horizontal"), 0, Input.GetAxis("Vertical"));
+        controller.Move(tankSpeed * Time.deltaTime * playerSpeed);
+
+        if (tankSpeed != Vector3.zero)
+        {
+            gameObject.transform.forward = tankSpeed;
+        }
+
+        if (Input.GetButtonDown("Jump"))
+        {
+            playerVelocity.y += Mathf.Sqrt(jumpHeight * -3.0f * gravityValue);
+        }
+
+
+        playerVelocity.y += gravityValue * Time.deltaTime;
+        controller.Move(playerVelocity * Time.deltaTime);
+    }
+}

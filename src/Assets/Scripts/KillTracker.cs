@@ -1,0 +1,8 @@
+using UnityEngine;
+using TMPro;
+using Unity.Netcode;
+
+public class KillTracker : NetworkBehaviour
+{
+    
+}
