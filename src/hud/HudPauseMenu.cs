@@ -291,7 +291,7 @@ namespace WeTank
             CameraController controller = CameraController.Instance;
             if (controller != null)
             {
-                controller.SetView((CameraView)index, playSwitchSound: false);
+                controller.SetView((CameraView)index, instant: false);
             }
         }
 

@@ -27,7 +27,7 @@ namespace WeTank
             {
                 Debug.LogWarning($"[WeTank] Actor id {tank.ActorId} registered twice; replacing {existing.name} with {tank.name}");
                 Unregister(existing);
-                if (existing.Kind != TankKind.Human)
+                if (existing.Kind != TankKind.Player)
                 {
                     existing.InputSource = null;
                     existing.gameObject.SetActive(false);

@@ -156,7 +156,7 @@ namespace WeTank
             // Map cycling through a real match: during warmup the host switches to the next map
             // every five seconds.
             if (CommandLine.Has("-wtt-map-cycle") && MatchServer.Active
-                && MatchServer.State.Phase == MatchPhase.Warmup && Time.time >= m_NextMapCycle)
+                && MatchServer.State.Phase == MatchPhase.Lobby && Time.time >= m_NextMapCycle)
             {
                 if (m_NextMapCycle > 0f)
                 {

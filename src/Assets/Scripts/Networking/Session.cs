@@ -75,7 +75,7 @@ namespace WeTank
                 JoinCode = code;
                 IsPractice = false;
 
-                MatchServer.Begin(practice: false, code: code);
+                MatchServer.Begin(practice: false, joinCode: code);
 
                 if (!NM.StartHost()) throw new Exception("Couldn't start hosting (the network layer refused to start).");
                 AfterStart();
@@ -147,7 +147,7 @@ namespace WeTank
                 JoinCode = "";
                 IsPractice = true;
 
-                MatchServer.Begin(practice: true, code: "");
+                MatchServer.Begin(practice: true, joinCode: "");
                 if (!NM.StartHost()) throw new Exception("Couldn't start the practice game.");
                 AfterStart();
                 GameFlow.Set(FlowState.InSession);

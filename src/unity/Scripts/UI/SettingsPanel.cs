@@ -301,7 +301,7 @@ namespace WeTank
             GameSettings.CameraView = index;
             // Mid-session the change applies right away.
             CameraController camera = CameraController.Instance;
-            if (camera != null && GameFlow.InSession && MatchClient.Phase != MatchState.Lobby)
+            if (camera != null && GameFlow.InSession && MatchClient.Phase != MatchPhase.Lobby)
             {
                 camera.SetView((CameraView)index);
             }

@@ -565,7 +565,7 @@ public sealed class CameraController : MonoBehaviour
 
     private Rig ChooseRig()
     {
-        if (!GameFlow.InSession || MatchClient.Phase == MatchPhase.None)
+        if (!GameFlow.InSession || MatchClient.Phase == MatchPhase.Lobby)
         {
             m_Winner = null;
 

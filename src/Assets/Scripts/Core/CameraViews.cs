@@ -1,0 +1,23 @@
+namespace WeTank
+{
+    /// <summary>
+    /// Names and kinds of the camera views.
+    /// </summary>
+    public static class CameraViews
+    {
+        private static readonly string[] s_Labels = { "2D", "CHASE", "COCKPIT", "FOLLOW", "ISO" };
+
+        /// <summary>A short upper-case name; "?" for a value outside the enum.</summary>
+        public static string Label(CameraView view)
+        {
+            int index = (int)view;
+            return index >= 0 && index < s_Labels.Length ? s_Labels[index] : "?";
+        }
+
+        /// <summary>Every view but the top-down overview is 3D (Enter toggles between the two kinds).</summary>
+        public static bool Is3D(CameraView view)
+        {
+            return view != CameraView.Overview;
+        }
+    }
+}
