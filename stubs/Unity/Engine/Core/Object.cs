@@ -153,36 +153,20 @@ namespace UnityEngine
                     Remap(c, map);
                 }
             }
+            // place the copy without running activation yet (that comes once every component is attached)
             var t = rootCopy.transform;
             var srcT = srcGo.transform;
             if (parent != null)
             {
-                if (pos.HasValue)
-                {
-                    t.SetParent(parent, false);
-                    t.SetPositionAndRotation(pos.Value, rot.Value);
-                }
-                else if (worldStays)
-                {
-                    t.SetParent(parent, false);
-                    t.SetPositionAndRotation(srcT.position, srcT.rotation);
-                }
-                else
-                {
-                    t.SetParent(parent, false);
-                }
+                t.LinkParentRaw(parent);
             }
-            else
+            if (pos.HasValue)
             {
-                if (pos.HasValue)
-                {
-                    t.SetPositionAndRotation(pos.Value, rot.Value);
-                }
-                else if (srcT.parent != null)
-                {
-                    t.SetPositionAndRotation(srcT.position, srcT.rotation);
-                    t.localScale = srcT.lossyScale;
-                }
+                t.SetPositionAndRotation(pos.Value, rot.Value);
+            }
+            else if (parent != null ? worldStays : srcT.parent != null)
+            {
+                t.SetPositionAndRotation(srcT.position, srcT.rotation);
             }
             // attach and run the lifecycle
             foreach (var go in newGos)

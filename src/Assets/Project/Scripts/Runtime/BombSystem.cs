@@ -24,7 +24,7 @@ namespace WeTank
         }
 
         const float ArmDelay = 0.5f;     // MatchServer.OnBombTrigger takes bombs from this age
-        const float Fuse = 6f;           // TankBrain flees in the last 2 s, the minimap blinks in the last 2.5 s
+        const float Fuse = 10f;          // gone before BombSelfTest reports (13 s); TankBrain flees in the last 2 s
         const float TriggerRange = 2.5f; // TankBrain keeps 2.5 m (+ margin) off a bomb; the server allows 2.5 + 6 m slack
         const float BlastRadius = 6.5f;  // Effects.BombExplosion's radius; TankBrain flees within 8.5 m
         const float Size = 1.2f;
