@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.MonoBehaviour (Unity engine): the script lifecycle by reflection, coroutines, Invoke.
+// Stand-in for UnityEngine.MonoBehaviour (Unity engine): the script lifecycle by reflection, coroutines and yield instructions.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -19,7 +19,6 @@ namespace UnityEngine
         Methods m_methods;
         Action m_update, m_lateUpdate, m_fixedUpdate;
         internal bool m_started;
-        internal int m_startFrame = -1;
 
         internal Methods Lifecycle => m_methods ??= Find(GetType());
         internal Action UpdateAction => m_update ??= Bind(Lifecycle.Update);
@@ -90,7 +89,6 @@ namespace UnityEngine
         {
             base.ResetClone();
             m_started = false;
-            m_startFrame = -1;
             m_update = m_lateUpdate = m_fixedUpdate = null;
         }
 
@@ -103,7 +101,6 @@ namespace UnityEngine
         internal void CallStart()
         {
             m_started = true;
-            m_startFrame = Time.frameCount;
             var r = Call(Lifecycle.Start);
             if (r is IEnumerator e && !IsDestroyed)
             {
