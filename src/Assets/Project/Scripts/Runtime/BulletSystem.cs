@@ -167,8 +167,10 @@ namespace WeTank
                 Collider c = s_Hits[i].collider;
                 if (c == null || !c.enabled || c == SceneRefs.Floor || s_Hits[i].distance >= best) continue;
                 TankActor tank = TankActor.FromCollider(c);
-                if (tank == null ? s_Hits[i].distance <= 0f
-                                 : tank == ignore || !tank.IsAlive || (tank.Kind == TankKind.MenuBot) != menuWorld) continue;
+                bool stops = tank == null
+                    ? s_Hits[i].distance > 0f
+                    : tank != ignore && tank.IsAlive && (tank.Kind == TankKind.MenuBot) == menuWorld;
+                if (!stops) continue;
                 best = s_Hits[i].distance;
                 hit = s_Hits[i];
                 victim = tank;
@@ -217,8 +219,9 @@ namespace WeTank
         // A shell passing over a live bomb of its world sets it off, with the shell as its cause.
         static void TouchBombs(LiveBullet b)
         {
+            if (BombSystem.Instance == null) return;
             IReadOnlyList<BombSystem.LiveBomb> bombs = BombSystem.Live;
-            for (int i = 0; i < bombs.Count && !b.Dead && BombSystem.Instance != null; i++)
+            for (int i = 0; i < bombs.Count && !b.Dead; i++)
             {
                 BombSystem.LiveBomb bomb = bombs[i];
                 if (bomb.Dead || bomb.MenuWorld != b.MenuWorld) continue;
