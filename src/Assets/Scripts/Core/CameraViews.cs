@@ -5,13 +5,11 @@ namespace WeTank
     /// </summary>
     public static class CameraViews
     {
-        private static readonly string[] s_Labels = { "2D", "CHASE", "COCKPIT", "FOLLOW", "ISO" };
-
         /// <summary>A short upper-case name; "?" for a value outside the enum.</summary>
         public static string Label(CameraView view)
         {
             int index = (int)view;
-            return index >= 0 && index < s_Labels.Length ? s_Labels[index] : "?";
+            return index >= 0 && index < HudPauseMenu.ViewLabels.Length ? HudPauseMenu.ViewLabels[index] : "?";
         }
 
         /// <summary>Every view but the top-down overview is 3D (Enter toggles between the two kinds).</summary>
