@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using WeTank;
 using Xunit;
 
@@ -41,6 +44,34 @@ namespace WeTank.Tests
                 PlayerLoop.Frame(Dt);
             }
             return condition();
+        }
+
+        /// <summary>The one active button whose label reads so.</summary>
+        public static Button FindButton(string label)
+        {
+            return UnityEngine.Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<TMP_Text>()?.text == label);
+        }
+
+        /// <summary>Clicks a UI element with the mouse (down, up) at a fraction across its width, through the EventSystem.</summary>
+        public static void Click(Component ui, float across = 0.5f)
+        {
+            var c = new Vector3[4];
+            ((RectTransform)ui.transform).GetWorldCorners(c);
+            Input.mousePosition = new Vector3(Mathf.Lerp(c[0].x, c[2].x, across), (c[0].y + c[2].y) * 0.5f, 0f);
+            Frames(1);
+            Input.SetMouseButton(0, true);
+            Frames(1);
+            Input.SetMouseButton(0, false);
+            Frames(1);
+        }
+
+        /// <summary>Presses and releases a key, a frame each.</summary>
+        public static void Press(KeyCode key)
+        {
+            Input.SetKey(key, true);
+            Frames(1);
+            Input.SetKey(key, false);
+            Frames(1);
         }
 
         /// <summary>Leaves any session and waits for the main menu.</summary>

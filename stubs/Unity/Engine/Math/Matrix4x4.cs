@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Matrix4x4 (Unity engine): 4x4 float matrix (mRowColumn fields), TRS, products, inverse, perspective.
+// Stand-in for UnityEngine.Matrix4x4 (Unity engine): 4x4 float matrix (mRowColumn fields), TRS, product, inverse.
 using System;
 
 namespace UnityEngine
@@ -10,16 +10,10 @@ namespace UnityEngine
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public float this[int row, int column]
+        /// <summary>Element by row and column.</summary>
+        float this[int row, int column]
         {
-            get => this[row + column * 4];
-            set => this[row + column * 4] = value;
-        }
-
-        /// <summary>Column-major index (row + column * 4), as in Unity.</summary>
-        public float this[int index]
-        {
-            get => index switch
+            get => (row + column * 4) switch
             {
                 0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31,
                 8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, 15 => m33,
@@ -27,7 +21,7 @@ namespace UnityEngine
             };
             set
             {
-                switch (index)
+                switch (row + column * 4)
                 {
                     case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
                     case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
@@ -37,8 +31,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         /// <summary>Translation * rotation * scale.</summary>
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
@@ -50,18 +42,6 @@ namespace UnityEngine
                 m01 = u.x, m11 = u.y, m21 = u.z,
                 m02 = f.x, m12 = f.y, m22 = f.z,
                 m03 = pos.x, m13 = pos.y, m23 = pos.z, m33 = 1f,
-            };
-        }
-
-        /// <summary>OpenGL-style projection (clip z in -1..1), looking down -z, as Unity's Perspective.</summary>
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            float f = 1f / MathF.Tan(fov * Mathf.Deg2Rad * 0.5f);
-            return new Matrix4x4
-            {
-                m00 = f / aspect, m11 = f,
-                m22 = (zFar + zNear) / (zNear - zFar), m23 = 2f * zFar * zNear / (zNear - zFar),
-                m32 = -1f,
             };
         }
 
@@ -78,28 +58,11 @@ namespace UnityEngine
             return m;
         }
 
-        /// <summary>Full projective transform of a point (divides by w).</summary>
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            w = w != 0f ? 1f / w : 0f;
-            return new Vector3(
-                (m00 * p.x + m01 * p.y + m02 * p.z + m03) * w,
-                (m10 * p.x + m11 * p.y + m12 * p.z + m13) * w,
-                (m20 * p.x + m21 * p.y + m22 * p.z + m23) * w);
-        }
-
         /// <summary>Affine transform of a point (ignores the projective row).</summary>
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        /// <summary>Transform of a direction (no translation).</summary>
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
 
         /// <summary>General inverse by Gauss-Jordan elimination; zero matrix when singular.</summary>
         public Matrix4x4 inverse

@@ -5,13 +5,12 @@ namespace UnityEngine
     {
         static System.Random s_Rng = new System.Random();
 
+        /// <summary>Reseeds the generator (tests use it for repeatable runs).</summary>
         public static void InitState(int seed) => s_Rng = new System.Random(seed);
 
-        /// <summary>Uniform in [0, 1].</summary>
-        public static float value => (float)s_Rng.NextDouble();
-
         /// <summary>Float in [min, max] (inclusive, as in Unity).</summary>
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
+        public static float Range(float minInclusive, float maxInclusive) =>
+            minInclusive + (maxInclusive - minInclusive) * (float)s_Rng.NextDouble();
 
         /// <summary>Int in [min, max); min when max does not exceed it (Unity swaps a reversed range: (max, min]).</summary>
         public static int Range(int minInclusive, int maxExclusive)
