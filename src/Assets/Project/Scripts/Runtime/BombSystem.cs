@@ -139,25 +139,7 @@ namespace WeTank
                 TankActor tank = tanks[i];
                 if (tank == null || !tank.IsAlive || tank.ActorId == b.OwnerId || (tank.Kind == TankKind.MenuBot) != b.MenuWorld
                     || HullDistance(tank, b.Position) > BlastRadius) continue;
-                if (tank.IsProtected)
-                {
-                    Effects.ShieldHit(tank.Position, tank.ColorIndex);
-                }
-                else if (b.MenuWorld)
-                {
-                    MenuBots.Kill(tank);
-                }
-                else if (tank.HasAuthority && !tank.AwaitingDeath)
-                {
-                    MatchClient.ReportHit(new HitReport
-                    {
-                        VictimId = tank.ActorId,
-                        ShooterId = b.OwnerId,
-                        ShotId = (ushort)(b.BombId | 0x8000),
-                        Position = tank.Position,
-                    });
-                    tank.MarkAwaitingDeath();
-                }
+                BulletSystem.Strike(tank, b.OwnerId, (ushort)(b.BombId | 0x8000), b.MenuWorld, tank.Position);
             }
         }
 

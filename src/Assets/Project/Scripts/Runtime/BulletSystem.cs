@@ -178,15 +178,22 @@ namespace WeTank
             return best < float.MaxValue;
         }
 
-        // A shell on a tank ends there. Spawn protection absorbs it; otherwise the tank's
-        // controller reports the hit (a menu tank simply dies) and waits for the kill.
+        // A shell on a tank ends there.
         static void HitTank(LiveBullet b, TankActor victim)
+        {
+            Strike(victim, b.ShooterId, b.ShotId, b.MenuWorld, b.Position);
+            End(b, false);
+        }
+
+        // A shell or a blast on a tank: spawn protection absorbs it; otherwise the tank's controller
+        // reports the hit (a menu tank simply dies) and waits for the kill.
+        internal static void Strike(TankActor victim, int shooterId, ushort shotId, bool menuWorld, Vector3 at)
         {
             if (victim.IsProtected)
             {
-                Effects.ShieldHit(b.Position, victim.ColorIndex);
+                Effects.ShieldHit(at, victim.ColorIndex);
             }
-            else if (b.MenuWorld)
+            else if (menuWorld)
             {
                 MenuBots.Kill(victim);
             }
@@ -195,13 +202,12 @@ namespace WeTank
                 MatchClient.ReportHit(new HitReport
                 {
                     VictimId = victim.ActorId,
-                    ShooterId = b.ShooterId,
-                    ShotId = b.ShotId,
+                    ShooterId = shooterId,
+                    ShotId = shotId,
                     Position = victim.Position,
                 });
                 victim.MarkAwaitingDeath();
             }
-            End(b, false);
         }
 
         // Two shells whose paths over the last step came within two radii of each other.
