@@ -47,6 +47,7 @@ namespace WeTank.Tests
                 GameSettings.PlayerName = before;
                 GameSettings.Save();
                 field.SetTextWithoutNotify(before);
+                UIKit.ClearSelection();
             }
         }
 

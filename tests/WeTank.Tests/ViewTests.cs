@@ -174,6 +174,7 @@ namespace WeTank.Tests
             Assert.False(SceneRefs.InsidePlayArea(new Vector3(a.xMin, 0f, a.center.y), 0.1f));
             Assert.False(SceneRefs.InsidePlayArea(new Vector3(a.xMax - 1.9f, 0f, a.center.y), 2f));
             Assert.False(SceneRefs.InsidePlayArea(new Vector3(a.center.x, 0f, a.yMin + 1.9f), 2f));
+            Assert.False(SceneRefs.InsidePlayArea(new Vector3(a.center.x, 0f, a.yMax - 1.9f), 2f));
             Assert.False(SceneRefs.InsidePlayArea(new Vector3(a.center.x, 0f, a.yMax + 0.01f), 0f));
             Assert.True(SceneRefs.InsidePlayArea(new Vector3(a.xMax + 1f, 0f, a.center.y), -2f));  // a negative margin reaches out
         }

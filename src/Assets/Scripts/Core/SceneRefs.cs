@@ -46,7 +46,7 @@ namespace WeTank
 
         public static bool InsidePlayArea(Vector3 position, float margin)
         {
-            return position.x > PlayArea.xMin + margin && position.x <= PlayArea.xMax - margin
+            return position.x >= PlayArea.xMin + margin && position.x <= PlayArea.xMax - margin
                 && position.z >= PlayArea.yMin + margin && position.z <= PlayArea.yMax - margin;
         }
 
