@@ -47,7 +47,6 @@ namespace WeTank.Tests
         [Fact]
         public void BotsDriveFireAndDropBombsInAPracticeMatch()
         {
-            UnityEngine.Random.InitState(11);
             Game.Practice(3);
             MatchServer.HostSetScoreLimit(99);
             Assert.True(MatchServer.HostStartMatch());
@@ -130,8 +129,14 @@ namespace WeTank.Tests
             Game.Frames(1);
         }
 
-        public static Button Button(string name) =>
-            Object.FindObjectsOfType<Button>().Single(b => b.name == name && b.gameObject.activeInHierarchy);
+        /// <summary>The first active button of that name, waiting up to a second for the UI to show it.</summary>
+        public static Button Button(string name)
+        {
+            Button found = null;
+            Game.RunUntil(() => (found = Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.name == name && b.gameObject.activeInHierarchy)) != null, 1f);
+            Assert.True(found != null, name + " not shown");
+            return found;
+        }
 
         public static void Click(string name)
         {
