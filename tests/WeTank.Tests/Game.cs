@@ -65,11 +65,11 @@ namespace WeTank.Tests
             Frames(1);
         }
 
-        /// <summary>Presses and releases a key, a frame each.</summary>
+        /// <summary>Presses a key for three frames, long enough for a fixed step to read it, then releases it.</summary>
         public static void Press(KeyCode key)
         {
             Input.SetKey(key, true);
-            Frames(1);
+            Frames(3);
             Input.SetKey(key, false);
             Frames(1);
         }

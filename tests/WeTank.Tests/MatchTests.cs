@@ -36,7 +36,7 @@ namespace WeTank.Tests
             // END MATCH from the pause menu (Esc).
             Assert.True(MatchServer.HostStartMatch());
             Assert.True(Game.RunUntil(() => MatchClient.Phase == MatchPhase.Playing, 5f));
-            Play.Press(KeyCode.Escape);
+            Game.Press(KeyCode.Escape);
             Assert.True(UIState.PauseOpen);
             Play.Click("End Match");
             Assert.True(Game.RunUntil(() => MatchClient.Phase == MatchPhase.Lobby, 1f));
@@ -119,14 +119,6 @@ namespace WeTank.Tests
             Place(victim, 30f, 33f, 0f);
             BulletSystem.Instance.Spawn(new FireEvent { ShooterId = 0, ShotId = shotId, Origin = victim.Position + new Vector3(-8f, 2.9f, 0f), Yaw = 90f }, 0);
             Assert.True(Game.RunUntil(() => !victim.IsAlive, 1f));
-        }
-
-        public static void Press(KeyCode key)
-        {
-            Input.SetKey(key, true);
-            Game.Frames(3);
-            Input.SetKey(key, false);
-            Game.Frames(1);
         }
 
         /// <summary>The first active button of that name, waiting up to a second for the UI to show it.</summary>

@@ -91,7 +91,7 @@ namespace WeTank.Tests
         {
             TankActor me = Play.Start(1);
             Play.Place(me, 30f, 33f, 90f);
-            Play.Press(KeyCode.E);
+            Game.Press(KeyCode.E);
             BombSystem.LiveBomb bomb = BombSystem.Live.Single(b => b.OwnerId == me.ActorId);
             Assert.Equal(30f - 3.25f - 2f, bomb.Position.x, 1);     // 2 m behind the stern
             Assert.False(bomb.Armed);
@@ -100,11 +100,11 @@ namespace WeTank.Tests
 
             Game.Frames(60);                                          // past the 1 s drop cooldown
             Play.Place(me, 45f, 33f, 90f);
-            Play.Press(KeyCode.E);
+            Game.Press(KeyCode.E);
             Assert.Equal(2, BombSystem.CountFor(me.ActorId));
             Game.Frames(60);
             Play.Place(me, 60f, 33f, 90f);
-            Play.Press(KeyCode.E);
+            Game.Press(KeyCode.E);
             Game.Frames(20);
             Assert.Equal(2, BombSystem.CountFor(me.ActorId));        // a third is refused
             Game.BackToMenu();
