@@ -5,14 +5,14 @@ using System.Runtime.CompilerServices;
 
 namespace Unity.Collections
 {
-    public enum Allocator { None, Temp, TempJob, Persistent }
+    public enum Allocator { None, Temp }
 }
 
 namespace Unity.Netcode
 {
     using Unity.Collections;
 
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { Unreliable, UnreliableSequenced, ReliableSequenced = 3, ReliableFragmentedSequenced }
 
     /// <summary>Writes values into a buffer that grows up to its maximum size; copies share one buffer.</summary>
     public struct FastBufferWriter : IDisposable

@@ -403,7 +403,6 @@ namespace Unity.Netcode
             no.Manager = this;
             no.NetworkObjectId = objectId;
             no.OwnerClientId = owner;
-            no.IsPlayerObject = true;
             if (!go.activeSelf)
             {
                 go.SetActive(true);

@@ -12,7 +12,6 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get; internal set; }
         public ulong OwnerClientId { get; internal set; }
         public bool IsSpawned { get; internal set; }
-        public bool IsPlayerObject { get; internal set; }
         public bool IsOwner => IsSpawned && Manager != null && Manager.LocalClientId == OwnerClientId;
         public NetworkManager NetworkManager => Manager;
     }
@@ -27,7 +26,6 @@ namespace Unity.Netcode
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
-        public bool IsLocalPlayer => IsOwner && NetworkObject.IsPlayerObject;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
@@ -36,8 +34,8 @@ namespace Unity.Netcode
         public virtual void OnNetworkDespawn() { }
     }
 
-    public enum NetworkVariableReadPermission { Everyone, Owner }
-    public enum NetworkVariableWritePermission { Server, Owner }
+    public enum NetworkVariableReadPermission { Everyone }
+    public enum NetworkVariableWritePermission { Server }
 
     /// <summary>A value kept locally (the game's only users are unattached earlier components).</summary>
     public class NetworkVariable<T>

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace Unity.Services.Core
 {
-    public enum ServicesInitializationState { Uninitialized, Initializing, Initialized }
+    public enum ServicesInitializationState { Uninitialized, Initialized = 2 }
 
     /// <summary>Options for UnityServices.InitializeAsync (the sign-in profile, set by SetProfile).</summary>
     public class InitializationOptions

@@ -26,8 +26,6 @@ namespace UnityEngine
 
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
         public float planeDistance { get; set; } = 100f;
         public float referencePixelsPerUnit { get; set; } = 100f;
         public Camera worldCamera { get; set; }
@@ -59,22 +57,6 @@ namespace UnityEngine
                     }
                 }
                 return true;
-            }
-        }
-
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas root = this;
-                for (var t = transform?.parent; t != null; t = t.parent)
-                {
-                    if (t.TryGetComponent(out Canvas c))
-                    {
-                        root = c;
-                    }
-                }
-                return root;
             }
         }
 
@@ -144,11 +126,8 @@ namespace UnityEngine
         float m_alpha = 1f;
         Color m_color = Color.white;
 
-        public bool cull { get; set; }
         public void SetAlpha(float alpha) => m_alpha = alpha;
-        public float GetAlpha() => m_alpha;
         public void SetColor(Color color) => m_color = color;
-        public Color GetColor() => m_color;
     }
 
     public class GUIUtility

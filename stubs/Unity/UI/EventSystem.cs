@@ -52,18 +52,12 @@ namespace UnityEngine.EventSystems
         public BaseEventData(EventSystem eventSystem) => m_eventSystem = eventSystem;
 
         public bool used { get; private set; }
-        public void Use() => used = true;
         public void Reset() => used = false;
-        public GameObject selectedObject
-        {
-            get => m_eventSystem?.currentSelectedGameObject;
-            set => m_eventSystem?.SetSelectedGameObject(value, this);
-        }
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0 }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
@@ -83,8 +77,6 @@ namespace UnityEngine.EventSystems
         public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         public List<GameObject> hovered { get; } = new List<GameObject>();
-        public Camera enterEventCamera => null;
-        public Camera pressEventCamera => null;
         public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
     }
 
@@ -167,9 +159,7 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public bool sendNavigationEvents { get; set; } = true;
         public int pixelDragThreshold { get; set; } = 10;
-        public GameObject firstSelectedGameObject { get; set; }
         public GameObject currentSelectedGameObject => m_selected;
         public bool alreadySelecting => m_selecting;
         public bool isFocused => true;

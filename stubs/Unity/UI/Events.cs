@@ -10,8 +10,6 @@ namespace UnityEngine.Events
 
     public abstract class UnityEventBase
     {
-        public abstract void RemoveAllListeners();
-        public abstract int GetPersistentEventCount();
     }
 
     /// <summary>A list of listeners invoked in the order they were added.</summary>
@@ -21,9 +19,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction> m_calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
-        public override void RemoveAllListeners() => m_calls.Clear();
-        public override int GetPersistentEventCount() => 0;
 
         public void Invoke()
         {
@@ -40,9 +35,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
-        public override void RemoveAllListeners() => m_calls.Clear();
-        public override int GetPersistentEventCount() => 0;
 
         public void Invoke(T0 arg0)
         {

@@ -27,8 +27,6 @@ namespace UnityEngine.UI
 
         public virtual Color color { get => m_color; set => m_color = value; }
         public virtual bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
-        public virtual Material defaultMaterial => null;
         public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
@@ -49,14 +47,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void SetAllDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetNativeSize() { }
         public virtual bool Raycast(Vector2 sp, Camera eventCamera) => true;
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => canvasRenderer.SetColor(targetColor);
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
 
         /// <summary>Fills the mesh Unity would draw; never called here since nothing is drawn.</summary>
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
@@ -64,18 +55,13 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic, ILayoutElement
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
-        public enum Origin360 { Bottom, Right, Top, Left }
+        public enum FillMethod { Horizontal, Radial360 = 4 }
+        public enum Origin360 { Bottom, Top = 2 }
 
         float m_fillAmount = 1f;
 
@@ -83,23 +69,11 @@ namespace UnityEngine.UI
         public Sprite overrideSprite { get => m_override ?? sprite; set => m_override = value; }
         Sprite m_override;
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
         public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public float fillAmount { get => m_fillAmount; set => m_fillAmount = Mathf.Clamp01(value); }
         public bool fillClockwise { get; set; } = true;
         public int fillOrigin { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public bool useSpriteMesh { get; set; }
-        public float alphaHitTestMinimumThreshold { get; set; }
-        public bool hasBorder
-        {
-            get
-            {
-                Sprite s = overrideSprite;
-                return s != null && (s.border.x != 0f || s.border.y != 0f || s.border.z != 0f || s.border.w != 0f);
-            }
-        }
         public override Texture mainTexture => overrideSprite?.texture;
 
         public float pixelsPerUnit
@@ -110,18 +84,6 @@ namespace UnityEngine.UI
                 float reference = c != null ? c.referencePixelsPerUnit : 100f;
                 return overrideSprite != null ? overrideSprite.pixelsPerUnit / reference : 1f;
             }
-        }
-
-        public override void SetNativeSize()
-        {
-            Sprite s = overrideSprite;
-            RectTransform rt = rectTransform;
-            if (s == null || rt == null)
-            {
-                return;
-            }
-            rt.anchorMax = rt.anchorMin;
-            rt.sizeDelta = new Vector2(s.rect.width / pixelsPerUnit, s.rect.height / pixelsPerUnit);
         }
 
         float Preferred(bool vertical)
@@ -153,32 +115,18 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public override Texture mainTexture => texture;
-
-        public override void SetNativeSize()
-        {
-            RectTransform rt = rectTransform;
-            if (texture != null && rt != null)
-            {
-                rt.anchorMax = rt.anchorMin;
-                rt.sizeDelta = new Vector2(texture.width * uvRect.width, texture.height * uvRect.height);
-            }
-        }
     }
 
     public abstract class BaseMeshEffect : UIBehaviour
     {
         public Graphic graphic => GetComponent<Graphic>();
-        public abstract void ModifyMesh(VertexHelper vh);
     }
 
     public class Shadow : BaseMeshEffect
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
-        public override void ModifyMesh(VertexHelper vh) { }
     }
 
     public class Outline : Shadow
@@ -196,22 +144,13 @@ namespace UnityEngine.UI
     {
         int m_verts, m_indices;
 
-        public int currentVertCount => m_verts;
-        public int currentIndexCount => m_indices;
         public void Clear() => m_verts = m_indices = 0;
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => m_verts++;
-        public void AddTriangle(int idx0, int idx1, int idx2) => m_indices += 3;
         public void Dispose() { }
     }
 
     /// <summary>Makes its canvas's raycast targets reachable by the pointer.</summary>
     public class GraphicRaycaster : UIBehaviour
     {
-        public enum BlockingObjects { None, TwoD, ThreeD, All }
-
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
-
         /// <summary>The topmost raycast target under a screen point over every enabled raycaster's canvas, or null.</summary>
         internal static GameObject RaycastTop(Vector2 screen)
         {
@@ -305,7 +244,7 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
 
         public ScaleMode uiScaleMode { get; set; }
@@ -314,7 +253,6 @@ namespace UnityEngine.UI
         public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
 
         /// <summary>The scale factor this scaler gives its canvas at the current screen size.</summary>
         internal float ComputeScaleFactor()

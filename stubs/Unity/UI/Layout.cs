@@ -7,7 +7,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft = 3, MiddleCenter }
 }
 
 namespace UnityEngine.UI
@@ -311,8 +311,8 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Corner { UpperLeft = 0, UpperRight = 1, LowerLeft = 2, LowerRight = 3 }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
+        public enum Corner { UpperLeft = 0 }
+        public enum Axis { Horizontal = 0 }
         public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
 
         int m_constraintCount = 2;
@@ -473,9 +473,6 @@ namespace UnityEngine.UI
             Calculate(layoutRoot, 1);
             Control(layoutRoot, 1);
         }
-
-        /// <summary>Every canvas is laid out each frame, so a marked layout needs nothing more.</summary>
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
 
         static bool Live(object c) => !(c is Behaviour b) || b.isActiveAndEnabled;
 

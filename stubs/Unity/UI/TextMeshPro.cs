@@ -28,7 +28,7 @@ namespace TMPro
         Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512,
     }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
 
     public class TMP_FontAsset : UnityEngine.Object
     {
@@ -59,16 +59,12 @@ namespace TMPro
         public bool enableWordWrapping { get; set; } = true;
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
-        public bool isRightToLeftText { get; set; }
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
-        public Color32 faceColor { get; set; } = new Color32(255, 255, 255, 255);
         public float characterSpacing { get; set; }
         public float wordSpacing { get; set; }
         public float lineSpacing { get; set; }
-        public float paragraphSpacing { get; set; }
         public Vector4 margin { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
         public float alpha
         {
             get => color.a;
@@ -83,30 +79,11 @@ namespace TMPro
         public void SetText(string sourceText) => text = sourceText;
         public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
         public void SetText(StringBuilder sourceText) => text = sourceText?.ToString();
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
 
         /// <summary>The unwrapped width of the text.</summary>
         public float preferredWidth => GetPreferredValues(m_text).x;
         /// <summary>The height of the text wrapped at the rect's width.</summary>
         public float preferredHeight => GetPreferredValues().y;
-        public float renderedWidth => preferredWidth;
-        public float renderedHeight => preferredHeight;
-
-        /// <summary>True when the estimated text is taller (or, unwrapped, wider) than the rect.</summary>
-        public bool isTextOverflowing
-        {
-            get
-            {
-                RectTransform rt = rectTransform;
-                if (rt == null)
-                {
-                    return false;
-                }
-                Rect r = rt.rect;
-                Vector2 size = Measure(m_text, enableWordWrapping ? r.width - margin.x - margin.z : float.PositiveInfinity);
-                return size.y > r.height + 0.01f || (!enableWordWrapping && size.x > r.width + 0.01f);
-            }
-        }
 
         public Vector2 GetPreferredValues()
         {
@@ -219,9 +196,8 @@ namespace TMPro
     /// <summary>A text field: typed characters go through characterLimit and onValidateInput; Enter submits; focus follows selection.</summary>
     public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public enum InputType { Standard, AutoCorrect, Password }
+        public enum ContentType { Standard, IntegerNumber = 2, DecimalNumber, Alphanumeric, Password = 7, Pin }
+        public enum LineType { SingleLine, MultiLineNewline = 2 }
 
         public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
@@ -243,20 +219,14 @@ namespace TMPro
         public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
         public ContentType contentType { get; set; }
         public LineType lineType { get; set; }
-        public InputType inputType { get; set; }
         public RectTransform textViewport { get; set; }
         public Color caretColor { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
         public bool customCaretColor { get; set; }
-        public int caretWidth { get; set; } = 1;
-        public float caretBlinkRate { get; set; } = 0.85f;
         public Color selectionColor { get; set; } = new Color(0.66f, 0.8f, 1f, 0.75f);
         public bool restoreOriginalTextOnEscape { get; set; } = true;
         public bool readOnly { get; set; }
         public bool richText { get; set; } = true;
-        public bool resetOnDeActivation { get; set; } = true;
         public bool isFocused { get; private set; }
-        public int caretPosition => m_text.Length;
-        public bool multiLine => lineType != LineType.SingleLine;
 
         public TMP_Text textComponent { get => m_textComponent; set { m_textComponent = value; Refresh(); } }
         public Graphic placeholder { get => m_placeholder; set { m_placeholder = value; Refresh(); } }
@@ -270,22 +240,6 @@ namespace TMPro
                 if (m_limit > 0 && m_text.Length > m_limit)
                 {
                     SetText(m_text, true);
-                }
-            }
-        }
-
-        public float pointSize
-        {
-            get => m_textComponent != null ? m_textComponent.fontSize : 0f;
-            set
-            {
-                if (m_textComponent != null)
-                {
-                    m_textComponent.fontSize = value;
-                }
-                if (m_placeholder is TMP_Text p)
-                {
-                    p.fontSize = value;
                 }
             }
         }

@@ -16,7 +16,6 @@ namespace UnityEngine
         bool m_activeInHierarchy;
         string m_tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Array.Empty<Type>()) { }
         public GameObject(string name, params Type[] components)
         {
@@ -140,17 +139,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in m_components)
-            {
-                if (type.IsInstanceOfType(c) && !c.IsDestroyed)
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -169,7 +157,6 @@ namespace UnityEngine
             return results.ToArray();
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy)
@@ -217,7 +204,6 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = m_transform; t != null; t = t.parent)

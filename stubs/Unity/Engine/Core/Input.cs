@@ -30,7 +30,6 @@ namespace UnityEngine
             }
             s_mouse[button] = down;
         }
-        public static void SetScroll(Vector2 delta) => s_pendingScroll += delta;
 
         /// <summary>Takes this frame's edges (PlayerLoop.Frame calls it first), so a press between frames counts once.</summary>
         internal static void Sync()
@@ -68,11 +67,6 @@ namespace UnityEngine
         {
             Sync();
             return s_downNow.Contains(key);
-        }
-        public static bool GetKeyUp(KeyCode key)
-        {
-            Sync();
-            return s_upNow.Contains(key);
         }
         public static bool GetMouseButton(int button)
         {

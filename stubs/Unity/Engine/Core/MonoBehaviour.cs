@@ -125,13 +125,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.Owner == this)
-            {
-                routine.Stop();
-            }
-        }
         public void StopAllCoroutines()
         {
             foreach (var c in PlayerLoop.s_coroutines.ToArray())

@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace UnityEngine
 {
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad }
 
     /// <summary>Runs the engine's frame: what the Unity player does each frame, for the Player program and tests.</summary>
     public static class PlayerLoop
@@ -60,9 +60,6 @@ namespace UnityEngine
             }
             int Order(RuntimeInitializeLoadType t) => t switch
             {
-                RuntimeInitializeLoadType.SubsystemRegistration => 0,
-                RuntimeInitializeLoadType.AfterAssembliesLoaded => 1,
-                RuntimeInitializeLoadType.BeforeSplashScreen => 2,
                 RuntimeInitializeLoadType.BeforeSceneLoad => 3,
                 _ => 4,
             };

@@ -143,20 +143,6 @@ namespace UnityEngine
         public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue);
         public static void SetString(string key, string value) => Set(key, value ?? "");
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
-        public static bool HasKey(string key)
-        {
-            lock (s_lock)
-            {
-                return Values.ContainsKey(key);
-            }
-        }
-        public static void DeleteKey(string key)
-        {
-            lock (s_lock)
-            {
-                Values.Remove(key);
-            }
-        }
         /// <summary>For tests: forgets the loaded values so the next access reads the file again.</summary>
         internal static void Reload()
         {

@@ -1,8 +1,8 @@
 // Stand-in for UnityEngine.Screen, Display and Cursor (Unity engine): a 1920x1080 window with no device behind it.
 namespace UnityEngine
 {
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum FullScreenMode { FullScreenWindow = 1, Windowed = 3 }
+    public enum CursorLockMode { None }
 
     public static class Screen
     {
@@ -21,8 +21,6 @@ namespace UnityEngine
             height = h;
             fullScreenMode = mode;
         }
-        public static void SetResolution(int w, int h, bool full) =>
-            SetResolution(w, h, full ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
 
     }
 

@@ -48,18 +48,6 @@ namespace UnityEngine
 
         // ---- hierarchy ----
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public Transform root
-        {
-            get
-            {
-                var t = this;
-                while (t.m_parent != null)
-                {
-                    t = t.m_parent;
-                }
-                return t;
-            }
-        }
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator()
@@ -70,7 +58,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_parent || IsDestroyed)
@@ -139,7 +126,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         // ---- world values ----
         public Vector3 position
@@ -161,7 +147,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
@@ -185,18 +170,6 @@ namespace UnityEngine
             var v = m_parent == null ? p : m_parent.InverseTransformPoint(p);
             return InvScale(Quaternion.Inverse(m_localRotation) * (v - m_localPosition));
         }
-        public Vector3 TransformVector(Vector3 v)
-        {
-            var r = m_localRotation * Vector3.Scale(m_localScale, v);
-            return m_parent == null ? r : m_parent.TransformVector(r);
-        }
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            var r = m_parent == null ? v : m_parent.InverseTransformVector(v);
-            return InvScale(Quaternion.Inverse(m_localRotation) * r);
-        }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         Vector3 InvScale(Vector3 v) => new Vector3(Div(v.x, m_localScale.x), Div(v.y, m_localScale.y), Div(v.z, m_localScale.z));
         static float Div(float a, float b) => b == 0f ? 0f : a / b;

@@ -38,18 +38,6 @@ namespace UnityEngine
             }
         }
 
-        public int AddKey(float time, float value)
-        {
-            var list = new System.Collections.Generic.List<Keyframe>(m_Keys);
-            int at = list.FindIndex(k => k.time >= time);
-            if (at >= 0 && list[at].time == time)
-                return -1;
-            if (at < 0) at = list.Count;
-            list.Insert(at, new Keyframe(time, value));
-            m_Keys = list.ToArray();
-            return at;
-        }
-
         public float Evaluate(float time)
         {
             int n = m_Keys.Length;

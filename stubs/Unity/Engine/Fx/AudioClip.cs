@@ -5,7 +5,7 @@ using System;
 namespace UnityEngine
 {
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
+    public enum AudioClipLoadType { DecompressOnLoad }
 
     public sealed class AudioClip : Object
     {

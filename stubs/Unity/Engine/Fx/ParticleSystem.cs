@@ -6,9 +6,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
+    public enum ParticleSystemCullingMode { Automatic, AlwaysSimulate = 3 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
     public sealed class ParticleSystem : Component
@@ -29,9 +29,6 @@ namespace UnityEngine
         MinMaxGradient m_StartColor = Color.white, m_ColorGradient = Color.white;
         int m_MaxParticles = 1000;
 
-        public bool isPlaying => m_Playing;
-        public int particleCount => m_Left.Count;
-
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
@@ -47,10 +44,6 @@ namespace UnityEngine
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
                 m_Left.Clear();
         }
-
-        public void Clear(bool withChildren = true) => m_Left.Clear();
-
-        public void Emit(int count) => Add(m_StartLifetime.Value, count);
 
         public void Emit(EmitParams emitParams, int count) =>
             Add(emitParams.m_HasLifetime ? emitParams.startLifetime : m_StartLifetime.Value, count);

@@ -1,9 +1,9 @@
 // Stand-in for UnityEngine.ParticleSystemRenderer (Unity engine): the particle drawing settings, kept and never drawn.
 namespace UnityEngine
 {
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard }
+    public enum ParticleSystemRenderSpace { View }
+    public enum ParticleSystemSortMode { None, Distance }
 
     public sealed class ParticleSystemRenderer : Renderer
     {

@@ -12,11 +12,6 @@ namespace UnityEngine
         Vector3 m_Center;
         float m_Radius = 0.5f, m_Height = 2f;
 
-        public float radius { get => m_Radius; set { m_Radius = value; ShapeChanged(); } }
-        public float height { get => m_Height; set { m_Height = value; ShapeChanged(); } }
-        public Vector3 center { get => m_Center; set { m_Center = value; ShapeChanged(); } }
-        public bool isGrounded { get; private set; }
-
         internal override PxShape Build(Vector3 position, Quaternion rotation, Vector3 scale)
             => CapsuleCollider.Capsule(position, rotation, scale, m_Center, m_Radius, m_Height, 1);
 
@@ -45,7 +40,6 @@ namespace UnityEngine
                 delta = rest - n * PxVec.Dot(rest, n);
             }
             transform.position = p.ToVector3();
-            isGrounded = (flags & CollisionFlags.Below) != 0;
             return flags;
         }
     }

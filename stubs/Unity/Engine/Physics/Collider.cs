@@ -89,9 +89,6 @@ namespace UnityEngine
         Vector3 m_Center;
         float m_Radius = 0.5f;
 
-        public Vector3 center { get => m_Center; set { m_Center = value; ShapeChanged(); } }
-        public float radius { get => m_Radius; set { m_Radius = value; ShapeChanged(); } }
-
         internal override PxShape Build(Vector3 position, Quaternion rotation, Vector3 scale)
             => PxShape.Make(position, rotation, Scaled(m_Center, scale), default, m_Radius * MaxAbs(MaxAbs(scale.x, scale.y), scale.z));
     }
@@ -101,12 +98,6 @@ namespace UnityEngine
         Vector3 m_Center;
         float m_Radius = 0.5f, m_Height = 2f;
         int m_Direction = 1;
-
-        public Vector3 center { get => m_Center; set { m_Center = value; ShapeChanged(); } }
-        public float radius { get => m_Radius; set { m_Radius = value; ShapeChanged(); } }
-        public float height { get => m_Height; set { m_Height = value; ShapeChanged(); } }
-        /// <summary>The capsule's axis: 0 = X, 1 = Y, 2 = Z.</summary>
-        public int direction { get => m_Direction; set { m_Direction = value; ShapeChanged(); } }
 
         internal override PxShape Build(Vector3 position, Quaternion rotation, Vector3 scale)
             => Capsule(position, rotation, scale, m_Center, m_Radius, m_Height, m_Direction);
@@ -124,8 +115,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         Mesh m_Mesh;
-
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; ShapeChanged(); } }
 
         // Without a mesh of its own it takes the MeshFilter's, as Unity does when the collider is added.
         Mesh ShapeMesh

@@ -28,22 +28,10 @@ namespace UnityEngine
         /// Queries read the transforms live, so there is nothing to sync.
         public static void SyncTransforms() { }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Nearest(Sphere(origin, 0f), direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-
         // A ray never reports the colliders it starts in.
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastAll(Sphere(origin, 0f), direction, results, maxDistance, layerMask, queryTriggerInteraction, false);
-
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Nearest(Sphere(origin, radius), direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -129,18 +117,6 @@ namespace UnityEngine
         {
             m_Collider = h.Collider, point = h.Point.ToVector3(), normal = h.Normal.ToVector3(), distance = (float)h.Distance
         };
-
-        static bool Nearest(in PxShape a, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction q, out RaycastHit hit)
-        {
-            hit = default;
-            var found = Sweep(a, direction, maxDistance, mask, q, false);
-            if (found.Count == 0) return false;
-            int best = 0;
-            for (int i = 1; i < found.Count; i++)
-                if (found[i].Distance < found[best].Distance) best = i;
-            hit = ToHit(found[best]);
-            return true;
-        }
 
         static int CastAll(in PxShape a, Vector3 direction, RaycastHit[] results, float maxDistance, int mask, QueryTriggerInteraction q, bool keepStartInside)
         {

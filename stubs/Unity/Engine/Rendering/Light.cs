@@ -2,8 +2,8 @@
 namespace UnityEngine
 {
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+    public enum LightShadows { None, Soft = 2 }
+    public enum LightRenderMode { Auto, ForcePixel }
 
     public sealed class Light : Behaviour
     {

@@ -51,9 +51,8 @@ namespace UnityEngine
 
         Dictionary<int, object> m_values = new();
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
 
-        public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
 
         public Color color

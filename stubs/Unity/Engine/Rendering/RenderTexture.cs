@@ -2,7 +2,7 @@
 namespace UnityEngine
 {
     public enum RenderTextureFormat { ARGB32 = 0 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { Default }
 
     public sealed class RenderTexture : Texture
     {
