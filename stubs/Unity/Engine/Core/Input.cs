@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public static class Input
     {
-        static readonly HashSet<KeyCode> s_held = new(), s_pressed = new(), s_released = new(), s_downNow = new(), s_upNow = new();
+        static readonly HashSet<KeyCode> s_held = new(), s_pressed = new(), s_downNow = new();
         static readonly bool[] s_mouse = new bool[3], s_mousePressed = new bool[3], s_mouseReleased = new bool[3],
             s_mouseDownNow = new bool[3], s_mouseUpNow = new bool[3];
         static Vector3 s_mousePosition, s_lastMouse;
@@ -17,9 +17,13 @@ namespace UnityEngine
         // ---- the device's part (the player program or a test) ----
         public static void SetKey(KeyCode key, bool down)
         {
-            if (down ? s_held.Add(key) : s_held.Remove(key))
+            if (!down)
             {
-                (down ? s_pressed : s_released).Add(key);
+                s_held.Remove(key);
+            }
+            else if (s_held.Add(key))
+            {
+                s_pressed.Add(key);
             }
         }
         public static void SetMouseButton(int button, bool down)
@@ -41,10 +45,7 @@ namespace UnityEngine
             s_frame = Time.frameCount;
             s_downNow.Clear();
             s_downNow.UnionWith(s_pressed);
-            s_upNow.Clear();
-            s_upNow.UnionWith(s_released);
             s_pressed.Clear();
-            s_released.Clear();
             for (int i = 0; i < s_mouse.Length; i++)
             {
                 s_mouseDownNow[i] = s_mousePressed[i];
@@ -120,7 +121,7 @@ namespace UnityEngine
         /// <summary>Releases every key and button (tests).</summary>
         internal static void Reset()
         {
-            foreach (var set in new[] { s_held, s_pressed, s_released, s_downNow, s_upNow })
+            foreach (var set in new[] { s_held, s_pressed, s_downNow })
             {
                 set.Clear();
             }
