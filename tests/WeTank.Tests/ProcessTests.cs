@@ -26,9 +26,9 @@ namespace WeTank.Tests
             CodeFile = Path.Combine(Dir, "code.txt");
             ShotDir = Path.Combine(Dir, "shots");
             Host = Run("host", "-wtt-host", "-wtt-code-file", CodeFile, "-wtt-name", "Alpha", "-wtt-autopilot",
-                       "-wtt-start-tanks", "2", "-wtt-trace", "-wtt-trace-hz", "4", "-wtt-quit-after", "11");
+                       "-wtt-start-tanks", "2", "-wtt-trace", "-wtt-trace-hz", "4", "-wtt-quit-after", "15");
             Joiner = Run("join", "-wtt-join", "-wtt-code-file", CodeFile, "-wtt-name", "Bravo", "-wtt-ready",
-                         "-wtt-autopilot", "-wtt-trace", "-wtt-trace-hz", "4", "-wtt-quit-after", "11");
+                         "-wtt-autopilot", "-wtt-trace", "-wtt-trace-hz", "4", "-wtt-quit-after", "12");
             UnknownCode = Run("unknown", "-wtt-join", "ZZZZ99", "-wtt-trace", "-wtt-quit-after", "3.5");
             ShortCode = Run("short", "-wtt-join", "AB", "-wtt-trace", "-wtt-quit-after", "3.5");
             MapSaved = Run("map", "-wtt-practice", "1", "-wtt-map-cycle", "-wtt-quit-after", "8.5");
@@ -112,7 +112,7 @@ namespace WeTank.Tests
             output.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Contains(containing)).ToArray();
 
         [Fact]
-        public async Task HostedGameIsJoinedByCodeAndEachCopySeesTheOtherTankMove()
+        public async Task HostedGameIsJoinedByCodeEachCopySeesTheOtherTankMoveAndALeaverEndsTheMatch()
         {
             string host = await m_Runs.Host, joiner = await m_Runs.Joiner;
             Match hosting = Regex.Match(host, @"\[WeTank:Auto\] Hosting with join code ([A-Z0-9]{6})\r?$", RegexOptions.Multiline);
@@ -121,6 +121,10 @@ namespace WeTank.Tests
             Assert.Equal(code, File.ReadAllText(m_Runs.CodeFile).Trim());
             Assert.Contains("[WeTank:Auto] Auto-joining " + code, joiner);
             Assert.Contains("[WeTank:Auto] Joined.", joiner);
+            Assert.Matches(@"\[WeTank:Auto\] NOTICE <color=#[0-9A-F]{6}>Bravo</color> joined", host);
+            // The joiner quits first: the host's match, down to one tank, goes back to the lobby.
+            Assert.Contains("[WeTank:Auto] NOTICE Not enough tanks left - back to the lobby.", host);
+            Assert.Contains("[WeTank:Auto] PHASE Playing -> Lobby", host);
 
             foreach (string output in new[] { host, joiner })
             {
