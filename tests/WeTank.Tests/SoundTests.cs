@@ -33,12 +33,12 @@ namespace WeTank.Tests
             AudioSource loop = UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(s => s.clip == SceneRefs.GameplayMusicClip);
             Game.Frames(60);
             Assert.True(loop.isPlaying);
-            Assert.Equal(Music.MenuLevel * Music.Volume, loop.volume, 3);
+            Assert.Equal(Music.MenuLevel * Music.Volume, loop.volume, 0.001f);
             try
             {
                 Play.Start(1);
                 Game.Frames(60);
-                Assert.Equal(Music.PlayingLevel * Music.Volume, loop.volume, 3);
+                Assert.Equal(Music.PlayingLevel * Music.Volume, loop.volume, 0.001f);
             }
             finally
             {
