@@ -69,6 +69,32 @@ namespace WeTank.Tests
         }
 
         [Fact]
+        public void NameAndColourChangeInTheLobby()
+        {
+            string name = GameSettings.PlayerName;
+            int color = GameSettings.ColorIndex;
+            try
+            {
+                Game.Practice(1);
+                Game.Frames(2);
+                TMP_InputField field = Object.FindObjectsOfType<TMP_InputField>()
+                    .Single(f => f.gameObject.activeInHierarchy && ((TMP_Text)f.placeholder).text == "Your name");
+                field.SimulateTyping(new string('\b', 12) + "Lobbyist\n");
+                int pick = MatchClient.LocalEntry.ColorIndex == 8 ? 9 : 8;
+                Game.Click(Object.FindObjectsOfType<ColorPickerCell>().Single(c => c.gameObject.activeInHierarchy && c.name == "Colour " + Palette.Name(pick)));
+                Assert.True(Game.RunUntil(() => MatchClient.LocalEntry.Name == "Lobbyist" && MatchClient.LocalEntry.ColorIndex == pick, 2f));
+                Assert.Equal(pick, ActorRegistry.LocalPlayer.ColorIndex);
+            }
+            finally
+            {
+                GameSettings.PlayerName = name;
+                GameSettings.ColorIndex = color;
+                GameSettings.Save();
+                Game.BackToMenu();
+            }
+        }
+
+        [Fact]
         public void TheHostRejectsWrongVersionsPracticeJoinsAndAFullGameWithTheirReasons()
         {
             byte[] ann = Wire.BuildConnectPayload("Ann", 2);
