@@ -80,7 +80,7 @@ namespace WeTank.Tests
                 TMP_InputField field = Object.FindObjectsOfType<TMP_InputField>()
                     .Single(f => f.gameObject.activeInHierarchy && ((TMP_Text)f.placeholder).text == "Your name");
                 field.SimulateTyping(new string('\b', 12) + "Lobbyist\n");
-                int pick = Enumerable.Range(0, Palette.Count).First(i => MatchClient.Lobby.Players.All(p => p.ColorIndex != i));   // a free colour
+                int pick = Enumerable.Range(0, Palette.Count).First(i => !MatchClient.Lobby.IsColorTaken(i, -1));   // held by no one, me included
                 Game.Click(Object.FindObjectsOfType<ColorPickerCell>().Single(c => c.gameObject.activeInHierarchy && c.name == "Colour " + Palette.Name(pick)));
                 Assert.True(Game.RunUntil(() => MatchClient.LocalEntry.Name == "Lobbyist" && MatchClient.LocalEntry.ColorIndex == pick, 2f));
                 Assert.Equal(pick, ActorRegistry.LocalPlayer.ColorIndex);
