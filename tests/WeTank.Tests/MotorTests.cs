@@ -45,5 +45,32 @@ namespace WeTank.Tests
             finally { Object.Destroy(wall); }
             Game.BackToMenu();
         }
+
+        [Fact]
+        public void TheControllerJumpsAfterStandingAndNotAgainInTheAir()
+        {
+            Game.BackToMenu();
+            GameObject ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            ground.transform.position = new Vector3(500f, -0.5f, 500f);
+            ground.transform.localScale = new Vector3(20f, 1f, 20f);
+            var jumper = new GameObject("Jumper").AddComponent<Controller>();
+            jumper.transform.position = new Vector3(500f, 1.5f, 500f);
+            Physics.SyncTransforms();
+            try
+            {
+                Game.Frames(180);                                  // three seconds on the ground
+                float floor = jumper.transform.position.y;
+                float top = floor;
+                Game.Press(KeyCode.Space);
+                for (int i = 0; i < 60; i++)
+                {
+                    if (i == 20) Game.Press(KeyCode.Space);        // in the air: no second jump
+                    Game.Frames(1);
+                    top = Mathf.Max(top, jumper.transform.position.y);
+                }
+                Assert.InRange(top - floor, 1f, 1.6f);             // v² / 2g = 1.5 m for a 1 m jump height
+            }
+            finally { Object.Destroy(jumper.gameObject); Object.Destroy(ground); }
+        }
     }
 }

@@ -160,5 +160,23 @@ namespace WeTank.Tests
             }
             Assert.Equal(2, back.Players.Count);
         }
+
+        [Fact]
+        public void AStaleRespawnNeitherMovesNorRevivesAReplicaTank()
+        {
+            Game.BackToMenu();
+            TankActor replica = TankFactory.CreateStandaloneTank(4242, TankKind.Bot, false, new Vector3(20f, 0f, 30f), 0f);
+            try
+            {
+                MatchClient.ApplyRespawn(new RespawnEvent { ActorId = 4242, Position = new Vector3(40f, 0f, 30f), Teleport = 6 });
+                replica.SetDead();
+                MatchClient.ApplyRespawn(new RespawnEvent { ActorId = 4242, Position = new Vector3(60f, 0f, 30f), Teleport = 5 });
+                Game.Frames(2);
+                Assert.False(replica.IsAlive);
+                Assert.Equal(6, replica.TeleportCounter);
+                Assert.Equal(40f, replica.Position.x, 1);
+            }
+            finally { Object.Destroy(replica.gameObject); }
+        }
     }
 }

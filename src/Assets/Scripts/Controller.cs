@@ -16,6 +16,13 @@ public class Controller : MonoBehaviour
 
     void Update()
     {
+        // Grounded as the last frame's fall left it, before this frame's moves.
+        bool grounded = controller.isGrounded;
+        if (grounded && playerVelocity.y < 0)
+        {
+            playerVelocity.y = 0f;
+        }
+
         Vector3 tankSpeed = new Vector3(Input.GetAxis("Horizontal"), 0, Input.GetAxis("Vertical"));
         controller.Move(tankSpeed * Time.deltaTime * playerSpeed);
 
@@ -24,7 +31,7 @@ public class Controller : MonoBehaviour
             gameObject.transform.forward = tankSpeed;
         }
 
-        if (Input.GetButtonDown("Jump"))
+        if (Input.GetButtonDown("Jump") && grounded)
         {
             playerVelocity.y += Mathf.Sqrt(jumpHeight * -3.0f * gravityValue);
         }

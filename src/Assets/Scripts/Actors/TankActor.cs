@@ -94,6 +94,7 @@ namespace WeTank
         public void Unbind()
         {
             if (IsBound) ActorRegistry.Unregister(this);
+            ActorId = -1;
         }
 
         void OnDestroy() => Unbind();
@@ -154,6 +155,7 @@ namespace WeTank
 
             if (HasAuthority || (byte)(teleport - TeleportCounter) < 128)
                 TeleportCounter = teleport;
+            else return;
 
             if (HasAuthority) Motor.Teleport(position, yaw);
             else Sync.Snap(position, yaw);

@@ -806,7 +806,7 @@ namespace WeTank
             inbound.y = 0f;
             float inLength = outLength - toWall;
             // a bounce point too close to the line from the tank to the target is no bank shot
-            if (DistanceToSegment(pos, at, aim) < 4.5f)
+            if (DistanceToSegment(at, pos, aim) < 4.5f)
             {
                 return false;
             }

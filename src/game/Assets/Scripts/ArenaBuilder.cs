@@ -381,17 +381,23 @@ namespace WeTank
                 s_FloorCopy = new GameObject("[WeTank] Arena Floor");
                 s_FloorCopy.AddComponent<MeshFilter>().sharedMesh = s_CubeMesh;
                 var render = s_FloorCopy.AddComponent<MeshRenderer>();
-                render.sharedMaterials = s_FloorRenderer.sharedMaterials;
+                if (s_FloorRenderer != null)
+                {
+                    render.sharedMaterials = s_FloorRenderer.sharedMaterials;
+                }
                 render.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 render.receiveShadows = true;
-                s_FloorCopy.layer = s_FloorRenderer.gameObject.layer;
+                s_FloorCopy.layer = s_FloorTransform.gameObject.layer;
             }
             if (s_FloorCopy != null)
             {
                 s_FloorCopy.transform.SetPositionAndRotation(center, s_FloorTransform.rotation);
                 s_FloorCopy.transform.localScale = scale;
                 s_FloorCopy.SetActive(true);
-                s_FloorRenderer.enabled = false;
+                if (s_FloorRenderer != null)
+                {
+                    s_FloorRenderer.enabled = false;
+                }
             }
         }
 

@@ -44,11 +44,13 @@ namespace WeTank
 
         // Without an EventSystem nothing delivers pointer or click events to the UI, so the HUD
         // guarantees exactly one that outlives scene loads, creating nothing when the scene already
-        // brought its own.
+        // brought its own (that one is kept past scene loads instead).
         private static void EnsureEventSystem()
         {
-            if (EventSystem.current != null || UnityEngine.Object.FindObjectOfType<EventSystem>() != null)
+            EventSystem existing = EventSystem.current != null ? EventSystem.current : UnityEngine.Object.FindObjectOfType<EventSystem>();
+            if (existing != null)
             {
+                UnityEngine.Object.DontDestroyOnLoad(existing.gameObject);
                 return;
             }
             GameObject go = new GameObject("WeTank EventSystem");

@@ -12,6 +12,9 @@ namespace UnityEngine
         Vector3 m_Center;
         float m_Radius = 0.5f, m_Height = 2f;
 
+        /// Whether the last Move ended on something below it.
+        public bool isGrounded { get; private set; }
+
         internal override PxShape Build(Vector3 position, Quaternion rotation, Vector3 scale)
             => CapsuleCollider.Capsule(position, rotation, scale, m_Center, m_Radius, m_Height, 1);
 
@@ -40,6 +43,7 @@ namespace UnityEngine
                 delta = rest - n * PxVec.Dot(rest, n);
             }
             transform.position = p.ToVector3();
+            isGrounded = (flags & CollisionFlags.Below) != 0;
             return flags;
         }
     }
