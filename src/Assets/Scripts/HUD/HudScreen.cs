@@ -218,7 +218,7 @@ namespace WeTank
             nameRt.offsetMin = new Vector2(44f, -40f);
             nameRt.offsetMax = new Vector2(-10f, -6f);
 
-            chip.Kills = UIKit.Title(chip.Rt, "0", ChipTop, Color.white, TextAlignmentOptions.Center, 0.25f, "Kills");
+            chip.Kills = UIKit.Title(chip.Rt, "0", 46, Color.white, TextAlignmentOptions.Center, 0.25f, "Kills");
             RectTransform killsRt = chip.Kills.rectTransform;
             killsRt.anchorMin = new Vector2(0f, 0f);
             killsRt.anchorMax = new Vector2(1f, 0f);
@@ -307,10 +307,10 @@ namespace WeTank
         void BuildAmmo()
         {
             int pipCount = Mathf.Max(1, 5);
-            float inner = (pipCount - 1) * FeedLineHeight + 28f;
+            float inner = (pipCount - 1) * 40f + 28f;
             m_Ammo = UIKit.Rect("Ammo", m_Root);
             UIKit.Place(m_Ammo, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
-                new Vector2(0f, 24f), new Vector2(inner + FeedLineHeight, 76f));
+                new Vector2(0f, 24f), new Vector2(inner + 40f, 76f));
 
             UIKit.Stretch(HudStyle.Pill(m_Ammo, s_PillColor, 20, "Background").rectTransform);
 
@@ -322,7 +322,7 @@ namespace WeTank
                 pip.type = Image.Type.Simple;
                 pip.raycastTarget = false;
                 HudStyle.AddOutline(pip, UIKit.Ink, 2f);
-                float x = (i - (pipCount - 1) * 0.5f) * FeedLineHeight;
+                float x = (i - (pipCount - 1) * 0.5f) * 40f;
                 UIKit.Place(pip.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
                     new Vector2(x, -10f), new Vector2(28f, 28f));
                 m_Pips[i] = pip;
@@ -348,9 +348,9 @@ namespace WeTank
             int pipCount = Mathf.Max(1, 2);
 
             // Sit to the right of the bullets.
-            float bulletInner = (Mathf.Max(1, 5) - 1) * FeedLineHeight + 28f;
-            float bulletCluster = bulletInner + FeedLineHeight;
-            float inner = Mathf.Max((pipCount - 1) * 44f + 36f + FeedLineHeight, 120f);
+            float bulletInner = (Mathf.Max(1, 5) - 1) * 40f + 28f;
+            float bulletCluster = bulletInner + 40f;
+            float inner = Mathf.Max((pipCount - 1) * 44f + 36f + 40f, 120f);
 
             m_Bombs = UIKit.Rect("Bombs", m_Root);
             UIKit.Place(m_Bombs, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
@@ -398,7 +398,7 @@ namespace WeTank
             UIKit.Stretch(back.rectTransform);
 
             m_ViewText = UIKit.Title(root, "", 30, Color.white, TextAlignmentOptions.Left, 0.22f, "View");
-            UIKit.Stretch(m_ViewText.rectTransform, 18f, FeedLineHeight, 18f, 4f);
+            UIKit.Stretch(m_ViewText.rectTransform, 18f, 40f, 18f, 4f);
 
             TextMeshProUGUI sub = UIKit.Text(root,
                 "<color=#FFC21A>[Enter]</color> 2D/3D   <color=#FFC21A>[V]</color> next view   <color=#FFC21A>[M]</color> map   <color=#FFC21A>[Esc]</color> menu",
@@ -620,7 +620,7 @@ namespace WeTank
                 if (phase == MatchPhase.Playing && !s_ControlsCardShown)
                 {
                     s_ControlsCardShown = true;
-                    m_ControlsUntil = Time.unscaledTime + 8f;
+                    m_ControlsUntil = Time.unscaledTime + ControlsCardSeconds;
                 }
                 m_LastPhase = phase;
                 m_ScoreDirty = true;
@@ -806,7 +806,7 @@ namespace WeTank
             line.Active = true;
             line.Seq = ++m_FeedSeq;
             line.Born = now;
-            line.Expires = now + 5f;
+            line.Expires = now + HudStyle.FeedLifetime;
             line.Y = 0f;
             line.Rt.anchoredPosition = Vector2.zero;
             line.Group.alpha = 0f;
@@ -847,7 +847,7 @@ namespace WeTank
                         younger++;
                     }
                 }
-                float target = -younger * ChipTop;
+                float target = -younger * (FeedLineHeight + FeedSpacing);
                 if (line.Y != target)
                 {
                     line.Y = Mathf.Abs(line.Y - target) < 0.5f ? target : Mathf.Lerp(line.Y, target, ease);
@@ -881,8 +881,8 @@ namespace WeTank
                 return;
             }
 
-            float age = (Time.unscaledTime - m_DeathShownAt) / 0.35f;
-            HudStyle.SetScale(m_DeathTitle, age >= 1f ? 1f : Mathf.LerpUnclamped(1.45f, 1f, HudStyle.EaseOutBack(age)));
+            float t = (Time.unscaledTime - m_DeathShownAt) / 0.35f;
+            HudStyle.SetScale(m_DeathTitle, t >= 1f ? 1f : Mathf.LerpUnclamped(1.45f, 1f, HudStyle.EaseOutBack(t)));
 
             if (m_DeathByDirty)
             {
