@@ -57,7 +57,7 @@ namespace WeTank
             Height = HeaderHeight;
 
             Header("#", RankX, 50f, TextAlignmentOptions.Left);
-            Header("PLAYER", NameX, width - NameX - (2f * StatWidth) - SwatchSize, TextAlignmentOptions.Left);
+            Header("PLAYER", NameX, width - NameX - (2f * StatWidth) - 30f, TextAlignmentOptions.Left);
             Header("K", KillsX, StatWidth, TextAlignmentOptions.Center);
             Header("D", DeathsX, StatWidth, TextAlignmentOptions.Center);
         }
@@ -165,7 +165,7 @@ namespace WeTank
             row.Background = HudStyle.Pill(row.Rt, s_EvenRow, 14, "Background");
             UIKit.Stretch(row.Background.rectTransform, 0f, 0f, 0f, 0f);
 
-            row.Rank = UIKit.Title(row.Rt, "", HeaderHeight, UIKit.TextDark, TextAlignmentOptions.Left, 0f, "Rank");
+            row.Rank = UIKit.Title(row.Rt, "", 34f, UIKit.TextDark, TextAlignmentOptions.Left, 0f, "Rank");
             PlaceCell(row.Rank.rectTransform, RankX, 50f);
 
             row.Swatch = UIKit.Fill(row.Rt, Color.white, "Swatch");
