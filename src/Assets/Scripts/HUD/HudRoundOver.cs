@@ -54,8 +54,7 @@ namespace WeTank
 
         private void Build(Canvas canvas)
         {
-            RectTransform officeRoot = UIKit.Rect("Round Over", canvas.transform);
-            m_Root = UIKit.Stretch(officeRoot);
+            m_Root = UIKit.Stretch(UIKit.Rect("Round Over", canvas.transform));
 
             UIKit.Stretch(UIKit.Fill(m_Root, UIKit.Dim, "Dim").rectTransform);
 
