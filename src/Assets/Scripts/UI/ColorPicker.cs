@@ -122,7 +122,7 @@ namespace WeTank
 
             // Selection ring, just behind the swatch.
             var ring = UIKit.Fill(rt, Color.white, "Ring");
-            ring.sprite = UIKit.RoundedSprite(corner + Mathf.RoundToInt(6f));
+            ring.sprite = UIKit.RoundedSprite(corner + 6);
             ring.type = Image.Type.Sliced;
             // Ring/Shine are purely visual; only the cell itself catches the pointer.
             ring.raycastTarget = false;

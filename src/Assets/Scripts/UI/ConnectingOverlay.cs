@@ -18,7 +18,7 @@ namespace WeTank
         private Button m_Cancel;
 
         private bool m_Visible;
-        private float m_Shown;
+        private float m_PopIn;
         private bool m_Built;
 
         internal static ConnectingOverlay Create()
@@ -111,7 +111,7 @@ namespace WeTank
                 m_Root.SetActive(visible);
                 if (visible)
                 {
-                    m_Shown = 0f;       // restart the pop-in animation for this attempt
+                    m_PopIn = 0f;       // restart the pop-in animation for this attempt
                     SetStatus(Session.Status);
                     m_Cancel.interactable = true;
                 }
@@ -120,11 +120,11 @@ namespace WeTank
 
             // Unscaled, so the overlay keeps animating while the game is paused.
             float dt = Time.unscaledDeltaTime;
-            if (m_Shown < 1f)
+            if (m_PopIn < 1f)
             {
-                m_Shown = Mathf.MoveTowards(m_Shown, 1f, dt * 7f);
+                m_PopIn = Mathf.MoveTowards(m_PopIn, 1f, dt * 7f);
                 // Ease-out pop-in from 90% to full size.
-                float e = 1f - (1f - m_Shown) * (1f - m_Shown);
+                float e = 1f - (1f - m_PopIn) * (1f - m_PopIn);
                 float scale = 0.9f + 0.1f * e;
                 m_Card.localScale = new Vector3(scale, scale, 1f);
             }
