@@ -717,7 +717,7 @@ public sealed class CameraController : MonoBehaviour
         switch (rig)
         {
             case Rig.Menu:
-                m_OrbitAngle = Mathf.Repeat(m_Output.Yaw + ChaseMaxYawOffset, 360f);
+                m_OrbitAngle = Mathf.Repeat(m_Output.Yaw + 180f, 360f);
                 break;
             case Rig.Winner:
                 m_WinnerYaw = Mathf.Repeat(m_Output.Yaw, 360f);
@@ -990,7 +990,7 @@ public sealed class CameraController : MonoBehaviour
         if (m_Trauma > 0f)
         {
             float intensity = m_Trauma * m_Trauma;
-            float t = Mathf.Repeat(Time.unscaledTime, MinFarClip) * ShakeFrequency;
+            float t = Mathf.Repeat(Time.unscaledTime, 600f) * ShakeFrequency;
             float maxAngle = ShakeMaxAngle * intensity;
             rotation *= Quaternion.Euler(
                 Noise(t, 0.37f) * maxAngle,
