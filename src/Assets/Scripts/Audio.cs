@@ -69,9 +69,9 @@ namespace WeTank
 
         internal void ApplyVolumes()
         {
-            float self = Music.Volume;
-            if (m_Loop != null) m_Loop.volume = Mathf.Clamp01(m_Level * self);
-            if (m_Jingle != null) m_Jingle.volume = Mathf.Clamp01(m_JingleLevel * self);
+            float volume = Music.Volume;
+            if (m_Loop != null) m_Loop.volume = Mathf.Clamp01(m_Level * volume);
+            if (m_Jingle != null) m_Jingle.volume = Mathf.Clamp01(m_JingleLevel * volume);
         }
 
         void Update()
