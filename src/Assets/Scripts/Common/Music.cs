@@ -92,7 +92,7 @@ namespace WeTank
                 // Only play the jingle when at least a second of the countdown is left.
                 if (MatchClient.PhaseSecondsLeft >= 1f) s_Director.PlayJingle();
             }
-            else if (current == default(MatchPhase))
+            else if (current == MatchPhase.Lobby)
             {
                 s_Director.StopJingle();
             }
