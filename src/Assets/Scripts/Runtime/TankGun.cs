@@ -35,25 +35,25 @@ namespace WeTank
             Vector3 pos = m_Actor.Body.position;
 
             // The muzzle position comes from the scene's tank shape.
-            var ownShape = SceneRefs.Shape;
-            Vector3 muzzle = pos + rot * ownShape.Muzzle;
+            var shape = SceneRefs.Shape;
+            Vector3 muzzle = pos + rot * shape.Muzzle;
 
             // Probe from the hull's centre along the shot axis out to the muzzle,
             // at barrel height.
-            Vector3 gunBarrel = pos + rot * new Vector3(ownShape.Muzzle.x, ownShape.Muzzle.y, ownShape.BoxCenter.z);
-            float stern = Vector3.Distance(gunBarrel, muzzle);
+            Vector3 gunBarrel = pos + rot * new Vector3(shape.Muzzle.x, shape.Muzzle.y, shape.BoxCenter.z);
+            float probeLength = Vector3.Distance(gunBarrel, muzzle);
 
             // A wall between hull and muzzle: no shot. A tank there: spawn just short of it.
-            RaycastHit unused;
-            TankActor unusedVictim;
-            if (BulletSystem.Instance.Probe(gunBarrel, forward, stern, m_Actor, out unused, out unusedVictim))
+            RaycastHit hit;
+            TankActor victim;
+            if (BulletSystem.Instance.Probe(gunBarrel, forward, probeLength, m_Actor, out hit, out victim))
             {
-                if (unusedVictim == null)
+                if (victim == null)
                 {
                     Sfx.Play(SfxId.Blocked, muzzle, 0.6f);
                     return;
                 }
-                muzzle = gunBarrel + forward * Mathf.Max(0f, unused.distance - 0.4f);
+                muzzle = gunBarrel + forward * Mathf.Max(0f, hit.distance - 0.4f);
             }
 
             // One shot id per shot, stamped here.
