@@ -128,17 +128,17 @@ namespace WeTank
                 else return;
             }
 
-            double arrival = wall - state.Time;
-            m_Offsets[m_OffsetHead] = arrival;
+            double offset = wall - state.Time;
+            m_Offsets[m_OffsetHead] = offset;
             m_OffsetHead = (m_OffsetHead + 1) % OffsetWindow;
             m_OffsetCount = Mathf.Min(m_OffsetCount + 1, OffsetWindow);
 
             System.Array.Copy(m_Offsets, m_Sorted, m_OffsetCount);
             System.Array.Sort(m_Sorted, 0, m_OffsetCount);
             double min = m_Sorted[0];
-            double moderate = m_Sorted[Mathf.Min(m_OffsetCount - 1, (int)(m_OffsetCount * 0.9f))];
+            double p90 = m_Sorted[Mathf.Min(m_OffsetCount - 1, (int)(m_OffsetCount * 0.9f))];
             m_TargetOffset = min;
-            m_TargetDelay = Mathf.Clamp(0.05f + (float)(moderate - min), RenderDelayMin, RenderDelayMax);
+            m_TargetDelay = Mathf.Clamp(0.05f + (float)(p90 - min), RenderDelayMin, RenderDelayMax);
             if (!m_HaveOffset) { m_ClockOffset = min; m_RenderDelay = m_TargetDelay; m_HaveOffset = true; }
 
             var snapshot = new Snapshot
