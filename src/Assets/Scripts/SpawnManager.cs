@@ -62,20 +62,20 @@ public class SpawnManager : MonoBehaviour
 
         var area = SceneRefs.PlayArea;
         var centre = SceneRefs.ArenaCenter;
-        var free = new List<Vector3>();
+        var candidates = new List<Vector3>();
         foreach (Vector3 p in xz.ToArray())
         {
-            free.Add(new Vector3(2f * centre.x - p.x, 0f, p.z));
-            free.Add(new Vector3(p.x, 0f, 2f * centre.z - p.z));
-            free.Add(new Vector3(2f * centre.x - p.x, 0f, 2f * centre.z - p.z));
+            candidates.Add(new Vector3(2f * centre.x - p.x, 0f, p.z));
+            candidates.Add(new Vector3(p.x, 0f, 2f * centre.z - p.z));
+            candidates.Add(new Vector3(2f * centre.x - p.x, 0f, 2f * centre.z - p.z));
         }
 
-        free.Add(new Vector3(centre.x, 0f, area.yMax - 8f));
-        free.Add(new Vector3(centre.x, 0f, area.yMin + 8f));
-        free.Add(new Vector3(area.xMin + 8f + 2f, 0f, centre.z));
-        free.Add(new Vector3(area.xMax - 8f - 2f, 0f, centre.z));
+        candidates.Add(new Vector3(centre.x, 0f, area.yMax - 8f));
+        candidates.Add(new Vector3(centre.x, 0f, area.yMin + 8f));
+        candidates.Add(new Vector3(area.xMin + 8f + 2f, 0f, centre.z));
+        candidates.Add(new Vector3(area.xMax - 8f - 2f, 0f, centre.z));
 
-        foreach (Vector3 c in free)
+        foreach (Vector3 c in candidates)
         {
             if (!SceneRefs.InsidePlayArea(c, 7.5f))
             {
