@@ -23,12 +23,12 @@ public class Controller : MonoBehaviour
             playerVelocity.y = 0f;
         }
 
-        Vector3 tankSpeed = new Vector3(Input.GetAxis("Horizontal"), 0, Input.GetAxis("Vertical"));
-        controller.Move(tankSpeed * Time.deltaTime * playerSpeed);
+        Vector3 move = new Vector3(Input.GetAxis("Horizontal"), 0, Input.GetAxis("Vertical"));
+        controller.Move(move * Time.deltaTime * playerSpeed);
 
-        if (tankSpeed != Vector3.zero)
+        if (move != Vector3.zero)
         {
-            gameObject.transform.forward = tankSpeed;
+            gameObject.transform.forward = move;
         }
 
         if (Input.GetButtonDown("Jump") && grounded)
