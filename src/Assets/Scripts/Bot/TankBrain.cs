@@ -45,8 +45,8 @@ namespace WeTank
         float m_LastTurn;
 
         // ---- thinking: which tank to want, and what it was seen doing ---------
-        readonly System.Collections.Generic.List<TankActor> m_Enemies
-            = new System.Collections.Generic.List<TankActor>(CacheSize);
+        readonly List<TankActor> m_Enemies
+            = new List<TankActor>(CacheSize);
         int m_ScanIndex;            // step 2 looks at one other tank per frame, round-robin
         TankActor m_Target;         // the enemy this tank is currently fighting
         float m_NextRetargetTime;
@@ -688,8 +688,8 @@ namespace WeTank
                            + rot * new Vector3(shape.Muzzle.x, shape.Muzzle.y, shape.BoxCenter.z);
             float range = aimDistance - shape.BoxCenter.z + 2f;
 
-            bool chained = tank.Kind == TankKind.MenuBot;
-            if (ShotCrossesNearbyBomb(tank, muzzle, dir, range, chained))
+            bool menuWorld = tank.Kind == TankKind.MenuBot;
+            if (ShotCrossesNearbyBomb(tank, muzzle, dir, range, menuWorld))
             {
                 return false;
             }
@@ -700,7 +700,7 @@ namespace WeTank
                 Vector3 after = Vector3.Reflect(dir, WallNormal(m_BankWall));
                 after.y = 0f;
                 float afterRange = (Flat(m_Target.Position) - bouncePoint).magnitude + 2f;
-                if (after.sqrMagnitude > 1e-4f && ShotCrossesNearbyBomb(tank, bouncePoint, after.normalized, afterRange, chained))
+                if (after.sqrMagnitude > 1e-4f && ShotCrossesNearbyBomb(tank, bouncePoint, after.normalized, afterRange, menuWorld))
                 {
                     return false;
                 }
@@ -1388,8 +1388,8 @@ namespace WeTank
             m_AvoidSign = detour;
             m_AvoidUntil = now + 0.5f;
             m_DetourUntil = now + UnstickDuration;
-            bool hull = BombSystem.HullDistance(tank, threat.Position) < 4.5f;
-            if (hull)
+            bool nearHull = BombSystem.HullDistance(tank, threat.Position) < 4.5f;
+            if (nearHull)
             {
                 // already close: back away if the way back is clear, otherwise stop
                 turn = 0f;
@@ -1443,7 +1443,7 @@ namespace WeTank
             IReadOnlyList<BombSystem.LiveBomb> live = BombSystem.Live;
             Vector3 lane = Heading(yaw) * sign;
             float back = HullFace(sign) - 0.5f;
-            float lane_half = 2.5f + SceneRefs.Shape.BoxHalfExtents.x + StuckWindow;
+            float laneHalf = 2.5f + SceneRefs.Shape.BoxHalfExtents.x + StuckWindow;
             BombSystem.LiveBomb threat = null;
             for (int i = 0; i < live.Count; i++)
             {
@@ -1459,7 +1459,7 @@ namespace WeTank
                     continue;
                 }
                 float lateral = lane.z * off.x - lane.x * off.z;
-                if (Mathf.Abs(lateral) > lane_half || dist >= nearest)
+                if (Mathf.Abs(lateral) > laneHalf || dist >= nearest)
                 {
                     continue;
                 }
