@@ -99,12 +99,12 @@ namespace WeTank
         float m_DodgeStart;            // reaction delay: the act window opens here…
         float m_DodgeUntil;
         Vector3 m_DodgeDir;
-        readonly BulletSystem.LiveBullet[] m_Judged = new BulletSystem.LiveBullet[6];
-        readonly int[] m_JudgedBounces = new int[6];
+        readonly BulletSystem.LiveBullet[] m_Judged = new BulletSystem.LiveBullet[JudgedSize];
+        readonly int[] m_JudgedBounces = new int[JudgedSize];
         int m_JudgedNext;
 
         // bombs already decided on, so the decision isn't rolled again every tick
-        readonly BombSystem.LiveBomb[] m_JudgedBombs = new BombSystem.LiveBomb[4];
+        readonly BombSystem.LiveBomb[] m_JudgedBombs = new BombSystem.LiveBomb[JudgedBombSize];
         int m_JudgedBombNext;
 
         float m_NextBombCheck;         // how often it considers dropping a bomb
