@@ -310,7 +310,7 @@ namespace WeTank
         {
             m_Aiming = false;
             m_TacticUntil = now + Range(0.2f, 0.6f);
-            m_NextStrafeFlip = now + Range(StuckWindow, 3.5f);
+            m_NextStrafeFlip = now + Range(1.5f, 3.5f);
             m_DodgeStart = 0f;
             m_DodgeUntil = 0f;
             m_UnstickUntil = 0f;
@@ -331,7 +331,7 @@ namespace WeTank
             m_NextFireProbeTime = 0f;
             m_NextNoiseTime = 0f;
             // stagger the very first shot so a newly added bot doesn't fire immediately.
-            m_LastShotTime = now - s_MinFireInterval[Skill] + BombCheckInterval;
+            m_LastShotTime = now - s_MinFireInterval[Skill] + 0.4f;
             for (int i = 0; i < CacheSize; i++)
             {
                 m_SeenTank[i] = null;
@@ -345,7 +345,7 @@ namespace WeTank
             ForgetJudgedBombs();
             m_BombBackoffUntil = 0f;
             m_BombBackoffBlockedUntil = 0f;
-            m_NextBombCheck = now + Range(0.5f, StuckWindow);
+            m_NextBombCheck = now + Range(0.5f, 1.5f);
             ResetStuckWindow(Flat(tank.Position), now);
         }
 
@@ -412,7 +412,7 @@ namespace WeTank
                 }
                 if (enemy.IsProtected)
                 {
-                    score += TurnGain;
+                    score += 25f;
                 }
                 if (latched)
                 {
@@ -467,7 +467,7 @@ namespace WeTank
                     else
                     {
                         m_TargetVelocity = Vector3.ClampMagnitude(
-                            Vector3.Lerp(m_TargetVelocity, raw, 0.2f), BombLookAhead);
+                            Vector3.Lerp(m_TargetVelocity, raw, 0.2f), 11f);
                     }
                 }
             }
@@ -811,7 +811,7 @@ namespace WeTank
                 return false;
             }
             BulletSystem bullets = BulletSystem.Instance;
-            if (bullets.Probe(Eye(pos), dir, Mathf.Max(0.1f, toWall - StuckWindow), tank, out _, out _))
+            if (bullets.Probe(Eye(pos), dir, Mathf.Max(0.1f, toWall - 1.5f), tank, out _, out _))
             {
                 return false;
             }
@@ -893,7 +893,7 @@ namespace WeTank
             float distance = toward.magnitude;
             Vector3 forward = distance > 0.01f ? toward / distance : Heading(yaw);
             bool reloaded = tank.Gun != null && tank.Gun.CanFire
-                         && now - m_LastShotTime >= s_MinFireInterval[Skill] - TargetFresh;
+                         && now - m_LastShotTime >= s_MinFireInterval[Skill] - 0.3f;
 
             // the aiming phase starts when there is a shot and the gun is about ready
             if (m_Aiming)
@@ -901,7 +901,7 @@ namespace WeTank
                 if (!hasShot || now >= m_TacticUntil)
                 {
                     m_Aiming = false;
-                    m_TacticUntil = now + Range(BombCheckInterval, 0.9f);
+                    m_TacticUntil = now + Range(0.4f, 0.9f);
                 }
             }
             else if (hasShot && reloaded && now >= m_TacticUntil)
@@ -1082,7 +1082,7 @@ namespace WeTank
             {
                 current.z = 0f;
             }
-            return current + new Vector3(x, 0f, z) * StuckWindow;
+            return current + new Vector3(x, 0f, z) * 1.5f;
         }
 
         // stops the hull while aiming when something is close ahead or the edge of the area is near
@@ -1131,7 +1131,7 @@ namespace WeTank
             {
                 // a new detour, not one inside the old hysteresis window: pick the side
                 // with more room
-                if (now >= m_AvoidUntil + StuckWindow)
+                if (now >= m_AvoidUntil + 1.5f)
                 {
                     m_AvoidSign = m_FreeRight >= m_FreeLeft ? 1f : -1f;
                 }
@@ -1147,11 +1147,11 @@ namespace WeTank
             bool rightTight = m_FreeRight < SideDistance;
             if (leftTight && !rightTight)
             {
-                turn = Mathf.Max(turn, 0f) + TurnDeadzone;
+                turn = Mathf.Max(turn, 0f) + 0.6f;
             }
             else if (rightTight && !leftTight)
             {
-                turn = Mathf.Min(turn, 0f) - TurnDeadzone;
+                turn = Mathf.Min(turn, 0f) - 0.6f;
             }
             else if (leftTight)
             {
@@ -1339,7 +1339,7 @@ namespace WeTank
                 }
             }
 
-            if (m_Target != null && Mathf.Abs(m_LastThrottle) > TargetFresh)
+            if (m_Target != null && Mathf.Abs(m_LastThrottle) > 0.3f)
             {
                 if ((Flat(m_Target.Position) - pos).magnitude < PreferredMax)
                 {
@@ -1363,7 +1363,7 @@ namespace WeTank
                         BackoffReach(drive), out _, out _) != null)
                 {
                     m_BombBackoffUntil = 0f;
-                    m_BombBackoffBlockedUntil = now + StuckWindow;
+                    m_BombBackoffBlockedUntil = now + 1.5f;
                     throttle = 0f;
                     turn = 0f;
                     return;
@@ -1387,7 +1387,7 @@ namespace WeTank
             float detour = side > 0.3f ? -1f : side < -0.3f ? 1f : m_AvoidSign;
             m_AvoidSign = detour;
             m_AvoidUntil = now + 0.5f;
-            m_DetourUntil = now + UnstickDuration;
+            m_DetourUntil = now + 0.8f;
             bool nearHull = BombSystem.HullDistance(tank, threat.Position) < 4.5f;
             if (nearHull)
             {
@@ -1397,7 +1397,7 @@ namespace WeTank
                     && BombInLane(tank, pos, yaw, -sign, menuWorld,
                            BackoffReach(-sign), out _, out _) == null)
                 {
-                    if (!HullBlocked(tank, pos, yaw, -sign, BombBackoff * (sign > 0f ? 7f : WaypointMargin)))
+                    if (!HullBlocked(tank, pos, yaw, -sign, BombBackoff * (sign > 0f ? 7f : 10f)))
                     {
                         m_BombBackoffThrottle = -sign;
                         m_BombBackoffUntil = now + BombBackoff;
@@ -1430,7 +1430,7 @@ namespace WeTank
         // how far ahead of the hull's face a bomb blocks a backoff
         static float BackoffReach(float sign)
         {
-            return HullFace(sign) + BombBackoff * (sign > 0f ? WaypointMargin : 7f) + 2.5f;
+            return HullFace(sign) + BombBackoff * (sign > 0f ? 10f : 7f) + 2.5f;
         }
 
         // the nearest other tank's bomb in this tank's lane in the given driving direction, up
@@ -1443,7 +1443,7 @@ namespace WeTank
             IReadOnlyList<BombSystem.LiveBomb> live = BombSystem.Live;
             Vector3 lane = Heading(yaw) * sign;
             float back = HullFace(sign) - 0.5f;
-            float laneHalf = 2.5f + SceneRefs.Shape.BoxHalfExtents.x + StuckWindow;
+            float laneHalf = 2.5f + SceneRefs.Shape.BoxHalfExtents.x + 1.5f;
             BombSystem.LiveBomb threat = null;
             for (int i = 0; i < live.Count; i++)
             {
@@ -1583,7 +1583,7 @@ namespace WeTank
                 Vector3 facing = Heading(tank.Motor.Yaw);
                 m_DodgeDir = Vector3.Dot(away, facing) >= 0f ? facing : -facing;
                 m_DodgeStart = now + s_ReactionDelay[Skill];
-                m_DodgeUntil = m_DodgeStart + b.FuseLeft + TargetFresh; // until it's long gone.
+                m_DodgeUntil = m_DodgeStart + b.FuseLeft + 0.3f; // until it's long gone.
                 return;
             }
         }
@@ -1617,7 +1617,7 @@ namespace WeTank
             m_ThrottleSum += Mathf.Abs(throttle);
             m_ThrottleSigned += throttle;
             m_ThrottleSamples++;
-            bool turnBlocked = now >= m_UnstickUntil && Mathf.Abs(m_LastTurn) > TargetFresh
+            bool turnBlocked = now >= m_UnstickUntil && Mathf.Abs(m_LastTurn) > 0.3f
                 && Mathf.Abs(tank.Motor.TurnRate) < 0.5f;
             if (turnBlocked)
             {
