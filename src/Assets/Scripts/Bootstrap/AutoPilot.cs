@@ -216,18 +216,18 @@ namespace WeTank
             RenderTexture prevTarget = cam.targetTexture;
             RenderTexture prevActive = RenderTexture.active;
 
-            List<Canvas> coped = new List<Canvas>();
+            List<Canvas> overlays = new List<Canvas>();
             if (ui)
             {
                 foreach (Canvas c in Object.FindObjectsOfType<Canvas>())
                 {
                     if (c.isRootCanvas && c.enabled && c.renderMode == RenderMode.ScreenSpaceOverlay)
                     {
-                        coped.Add(c);
+                        overlays.Add(c);
                     }
                 }
                 // Lowest sortingOrder first, so the topmost canvas lands closest to the camera.
-                coped.Sort((a, b) => a.sortingOrder.CompareTo(b.sortingOrder));
+                overlays.Sort((a, b) => a.sortingOrder.CompareTo(b.sortingOrder));
             }
 
             int cullMask = cam.cullingMask;
@@ -235,11 +235,11 @@ namespace WeTank
             {
                 cam.targetTexture = rt;
                 if (ui) cam.cullingMask |= (1 << 5); // include the UI layer in the capture
-                for (int i = 0; i < coped.Count; i++)
+                for (int i = 0; i < overlays.Count; i++)
                 {
-                    coped[i].renderMode = RenderMode.ScreenSpaceCamera;
-                    coped[i].worldCamera = cam;
-                    coped[i].planeDistance = cam.nearClipPlane + 0.05f + 0.01f * (coped.Count - i);
+                    overlays[i].renderMode = RenderMode.ScreenSpaceCamera;
+                    overlays[i].worldCamera = cam;
+                    overlays[i].planeDistance = cam.nearClipPlane + 0.05f + 0.01f * (overlays.Count - i);
                 }
                 Canvas.ForceUpdateCanvases();
                 cam.Render();
@@ -254,7 +254,7 @@ namespace WeTank
             }
             finally
             {
-                foreach (Canvas c in coped)
+                foreach (Canvas c in overlays)
                 {
                     if (c != null) c.renderMode = RenderMode.ScreenSpaceOverlay;
                 }
@@ -441,13 +441,12 @@ namespace WeTank
             {
                 m_Logged = false;
                 TankActor best = null;
-                float bestTank = float.MaxValue;
+                float bestTankGap = float.MaxValue;
                 foreach (TankActor other in ActorRegistry.All)
                 {
                     if (other == tank || !other.IsAlive || other.Kind == TankKind.MenuBot) continue;
-                    Vector3 d = other.Position - tank.Position;
-                    float dd = d.magnitude;
-                    if (dd < bestTank) { bestTank = dd; best = other; }
+                    float gap = (other.Position - tank.Position).magnitude;
+                    if (gap < bestTankGap) { bestTankGap = gap; best = other; }
                 }
                 if (best == null) return default;
                 target = best.Position;
@@ -455,10 +454,10 @@ namespace WeTank
             }
 
             // Drive at the target, stopping once within the rest distance.
-            Vector3 to2 = target - tank.Position;
-            to2.y = 0f;
-            if (to2.magnitude < rest) return default;
-            float desired = Mathf.Atan2(to2.x, to2.z) * Mathf.Rad2Deg;
+            Vector3 toTarget = target - tank.Position;
+            toTarget.y = 0f;
+            if (toTarget.magnitude < rest) return default;
+            float desired = Mathf.Atan2(toTarget.x, toTarget.z) * Mathf.Rad2Deg;
             float delta = Mathf.DeltaAngle(tank.Yaw, desired);
             return new TankCommand
             {
