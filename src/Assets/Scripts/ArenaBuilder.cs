@@ -143,8 +143,8 @@ namespace WeTank
                     {
                         continue;                 // '.', ' ' or unknown: open
                     }
-                    int layers = char.IsUpper(c) ? 2 : 1;
-                    for (int level = 0; level < layers; level++)
+                    int levels = char.IsUpper(c) ? 2 : 1;
+                    for (int level = 0; level < levels; level++)
                     {
                         Place(template, cell, size, level, col * 7 + row * 13 + level * 5);
                         blocks++;
@@ -282,10 +282,10 @@ namespace WeTank
             var tr = go.transform;
             tr.SetParent(s_Root, false);
 
-            float round = 90f * (seed & 3);
+            float turn = 90f * (seed & 3);
             tr.SetPositionAndRotation(
                 new Vector3(floorCenter.x, SceneRefs.FloorTopY + size * (level + 0.5f), floorCenter.z),
-                Quaternion.Euler(0f, round, 0f) * t.Rotation);
+                Quaternion.Euler(0f, turn, 0f) * t.Rotation);
             tr.localScale = t.UnitScale * size;
 
             var filter = go.AddComponent<MeshFilter>();
@@ -435,9 +435,9 @@ namespace WeTank
             s_Discovered = true;
 
             GameObject birch = null, oak = null, dark = null;
-            foreach (var mesh in UnityEngine.Object.FindObjectsOfType<MeshRenderer>(true))
+            foreach (var meshRenderer in UnityEngine.Object.FindObjectsOfType<MeshRenderer>(true))
             {
-                var go = mesh.gameObject;
+                var go = meshRenderer.gameObject;
                 string name = go.name;
                 if (!go.scene.IsValid() || go.GetComponent<BoxCollider>() == null)
                 {
@@ -448,7 +448,7 @@ namespace WeTank
                 {
                     continue;
                 }
-                if (mesh.GetComponentInParent<TankActor>() != null)
+                if (meshRenderer.GetComponentInParent<TankActor>() != null)
                 {
                     continue;                          // fighter prefab copy
                 }
@@ -517,7 +517,7 @@ namespace WeTank
             {
                 return null;
             }
-            var t = new ArenaBuilder.Template
+            var t = new Template
             {
                 Name = name,
                 Materials = render.sharedMaterials,
@@ -585,10 +585,10 @@ namespace WeTank
                 // Fan triangulation; faces lie in the plane n.
                 for (int i = 1; i + 1 < c.Length; i++)
                 {
-                    bool wound = Vector3.Dot(Vector3.Cross(c[i] - c[0], c[i + 1] - c[0]), n) < 0f;
+                    bool reversed = Vector3.Dot(Vector3.Cross(c[i] - c[0], c[i + 1] - c[0]), n) < 0f;
                     triangles.Add(start);
-                    triangles.Add(wound ? start + i + 1 : start + i);
-                    triangles.Add(wound ? start + i : start + i + 1);
+                    triangles.Add(reversed ? start + i + 1 : start + i);
+                    triangles.Add(reversed ? start + i : start + i + 1);
                 }
             }
 
@@ -638,14 +638,14 @@ namespace WeTank
                 {
                     for (int sz = -1; sz <= 1; sz += 2)
                     {
-                        var n = new Vector3(sx, 0, 0);
+                        var mx = new Vector3(sx, 0, 0);
                         var my = new Vector3(0, sy, 0);
                         var mz = new Vector3(0, 0, sz);
-                        Polygon((n + my + mz).normalized, new[]
+                        Polygon((mx + my + mz).normalized, new[]
                         {
-                            n * half + my * core + mz * core,
-                            n * core + my * half + mz * core,
-                            n * core + my * core + mz * half
+                            mx * half + my * core + mz * core,
+                            mx * core + my * half + mz * core,
+                            mx * core + my * core + mz * half
                         });
                     }
                 }
