@@ -214,7 +214,7 @@ namespace WeTank
             UIKit.Size(cardImage, width, 84f);
             RectTransform card = cardImage.rectTransform;
             UIKit.HBox(card, 6f, new RectOffset(12, 10, 8, 8), TextAnchor.MiddleCenter, false);
-            UIKit.Size(MenuWidgets.Label(card, "BOTS", Margin, UIKit.TextDark, TextAlignmentOptions.Center), 58f, 60f);
+            UIKit.Size(MenuWidgets.Label(card, "BOTS", 28f, UIKit.TextDark, TextAlignmentOptions.Center), 58f, 60f);
             m_BotsMinus = UIKit.Button(card, "-", UIKit.Grey, UIKit.GreyDark,
                 () => { ChangeBots(-1); }, 48f, 60f, 40f, "Fewer Bots");
             m_BotsLabel = UIKit.Title(card, DefaultPracticeBots.ToString(), 44f, UIKit.Yellow,
@@ -253,7 +253,7 @@ namespace WeTank
             UIKit.Size(bang, 56f, 56f);
             UIKit.Stretch(UIKit.Title(bang.transform, "!", 44f, UIKit.Red, TextAlignmentOptions.Center, 0f, "Bang").rectTransform, 0f, 2f, 0f, 0f);
 
-            m_ErrorText = UIKit.Text(m_Error, "", Margin, Color.white, TextAlignmentOptions.Left, "Message");
+            m_ErrorText = UIKit.Text(m_Error, "", 28f, Color.white, TextAlignmentOptions.Left, "Message");
             m_ErrorText.overflowMode = TextOverflowModes.Overflow;
             UIKit.Size(m_ErrorText, -1f, -1f, 1f);
 

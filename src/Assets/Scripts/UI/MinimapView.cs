@@ -89,7 +89,7 @@ namespace WeTank
 
         internal static MinimapView Build()
         {
-            Canvas canvas = UIKit.CreateCanvas("Minimap", UiLayer);
+            Canvas canvas = UIKit.CreateCanvas("Minimap", 5);
             GraphicRaycaster raycaster = canvas.GetComponent<GraphicRaycaster>();
             if (raycaster != null)
                 raycaster.enabled = false; // It only signposts the map tab's hotkey.
@@ -417,8 +417,8 @@ namespace WeTank
                 icon.rectTransform.anchoredPosition = map;
                 icon.color = Palette.Get(bomb.ColorIndex);
                 float scale = 1f;
-                float alpha = bomb.Armed ? 1f : WreckFadeSeconds;
-                if (bomb.FuseLeft < MaxAspect)
+                float alpha = bomb.Armed ? 1f : 0.6f;
+                if (bomb.FuseLeft < 2.5f)
                     scale = Mathf.Repeat(bomb.Age, 0.14f) < 0.07f ? 1.35f : 1.1f;
                 else if (bomb.Armed)
                     scale = 1f + 0.12f * Mathf.Sin(bomb.Age * 6f);
@@ -576,11 +576,11 @@ namespace WeTank
             float scale = m_Canvas.scaleFactor > 0.01f ? m_Canvas.scaleFactor : 1f;
             int width = Mathf.CeilToInt(m_MapSize.x * scale * TextureSupersample / TextureWidthStep) * TextureWidthStep;
             width = Mathf.Clamp(width, MinTextureWidth, MaxTextureWidth);
-            int height = Mathf.Max(MaxBombIcons, Mathf.RoundToInt(width / m_Aspect));
+            int height = Mathf.Max(16, Mathf.RoundToInt(width / m_Aspect));
             if (m_Texture != null && (m_Texture.width != width || m_Texture.height != height))
                 ReleaseTexture();
             if (m_Texture == null)
-                m_Texture = new RenderTexture(width, height, MaxBombIcons, RenderTextureFormat.ARGB32)
+                m_Texture = new RenderTexture(width, height, 16, RenderTextureFormat.ARGB32)
                 {
                     name = "Minimap",
                     antiAliasing = 2,
