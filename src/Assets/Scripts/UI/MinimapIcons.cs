@@ -36,12 +36,12 @@ namespace WeTank
         // A disc joined by eight spikes pointing outwards.
         private static float BombDistance(Vector2 p)
         {
-            var ring = p.magnitude - 0.5f;
+            var disc = p.magnitude - 0.5f;
             const float sector = Mathf.PI * 0.25f;
             var a = Mathf.Repeat(Mathf.Atan2(p.y, p.x) + sector * 0.5f, sector) - sector * 0.5f;
             var local = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * p.magnitude;
-            var fuse = SegmentDistance(local, new Vector2(0.4f, 0f), new Vector2(0.7f, 0f)) - 0.09f;
-            return Mathf.Min(ring, fuse);
+            var spike = SegmentDistance(local, new Vector2(0.4f, 0f), new Vector2(0.7f, 0f)) - 0.09f;
+            return Mathf.Min(disc, spike);
         }
 
         static float SegmentDistance(Vector2 p, Vector2 a, Vector2 b)
@@ -71,10 +71,10 @@ namespace WeTank
         // Renders the white shape with an ink-coloured outline into a mipmapped sprite.
         static Sprite Bake(string name, int size, System.Func<Vector2, float> distance, float outline)
         {
-            var atlas = new Texture2D(size, size, TextureFormat.RGBA32, true) { name = name };
-            atlas.wrapMode = TextureWrapMode.Clamp;
-            atlas.filterMode = FilterMode.Trilinear;
-            atlas.anisoLevel = 0;
+            var texture = new Texture2D(size, size, TextureFormat.RGBA32, true) { name = name };
+            texture.wrapMode = TextureWrapMode.Clamp;
+            texture.filterMode = FilterMode.Trilinear;
+            texture.anisoLevel = 0;
 
             var pixels = new Color32[size * size];
             var radius = size * 0.5f;
@@ -96,10 +96,10 @@ namespace WeTank
                         ToByte(Mathf.Max(edge, shape)));
                 }
             }
-            atlas.SetPixels32(pixels);
-            atlas.Apply(updateMipmaps: true, makeNoLongerReadable: true);
+            texture.SetPixels32(pixels);
+            texture.Apply(updateMipmaps: true, makeNoLongerReadable: true);
 
-            var sprite = Sprite.Create(atlas, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f);
+            var sprite = Sprite.Create(texture, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f);
             sprite.name = name;
             return sprite;
         }
