@@ -180,9 +180,9 @@ namespace WeTank
                 var bomb = live[i];
                 if (bomb.Dead || bomb.MenuWorld) continue;
                 var drop = new BombDrop { OwnerId = bomb.OwnerId, BombId = bomb.BombId, Position = bomb.Position, Age = bomb.Age, ColorIndex = bomb.ColorIndex };
-                var out_ = Wire.Begin(MsgType.BombDropped, 48);
-                Wire.Write(ref out_, drop);
-                Session.SendToClient(clientId, ref out_, NetworkDelivery.ReliableSequenced);
+                var writer = Wire.Begin(MsgType.BombDropped, 48);
+                Wire.Write(ref writer, drop);
+                Session.SendToClient(clientId, ref writer, NetworkDelivery.ReliableSequenced);
             }
         }
 
@@ -643,10 +643,10 @@ namespace WeTank
             if (entry != null) entry.Alive = true;
             byte teleport = (byte)(s_Teleports.TryGetValue(actorId, out var t) ? t + 1 : 1);
             s_Teleports[actorId] = teleport;
-            var rs = new RespawnEvent { ActorId = actorId, Position = SceneRefs.OnGround(pose.Position.x, pose.Position.z), Yaw = pose.Yaw, Protection = protection, Teleport = teleport };
-            MatchClient.ApplyRespawn(rs);
+            var respawn = new RespawnEvent { ActorId = actorId, Position = SceneRefs.OnGround(pose.Position.x, pose.Position.z), Yaw = pose.Yaw, Protection = protection, Teleport = teleport };
+            MatchClient.ApplyRespawn(respawn);
             var writer = Wire.Begin(MsgType.Respawn, 64);
-            Wire.Write(ref writer, rs);
+            Wire.Write(ref writer, respawn);
             Session.SendToAllClients(ref writer, NetworkDelivery.ReliableSequenced, except: ulong.MaxValue);
             MarkDirty();
         }

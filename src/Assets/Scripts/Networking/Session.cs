@@ -190,7 +190,7 @@ namespace WeTank
             {
                 var cmm = NM != null ? NM.CustomMessagingManager : null;
                 if (cmm != null && NM.IsConnectedClient)
-                    cmm.SendNamedMessage("wtt", NetworkManager.ServerClientId, writer, delivery);
+                    cmm.SendNamedMessage(Wire.Channel, NetworkManager.ServerClientId, writer, delivery);
             }
             catch (Exception e)
             {
@@ -209,7 +209,7 @@ namespace WeTank
                 foreach (var id in NM.ConnectedClientsIds)
                 {
                     if (id == hostId || id == except) continue;     // the host itself and the excluded client
-                    NM.CustomMessagingManager.SendNamedMessage("wtt", id, writer, delivery);
+                    NM.CustomMessagingManager.SendNamedMessage(Wire.Channel, id, writer, delivery);
                 }
             }
             catch (Exception e)
@@ -225,7 +225,7 @@ namespace WeTank
             {
                 if (NM == null || !NM.IsServer || NM.CustomMessagingManager == null) return;
                 if (clientId == NM.LocalClientId) return;
-                NM.CustomMessagingManager.SendNamedMessage("wtt", clientId, writer, delivery);
+                NM.CustomMessagingManager.SendNamedMessage(Wire.Channel, clientId, writer, delivery);
             }
             catch (Exception e)
             {
@@ -318,7 +318,7 @@ namespace WeTank
             var cmm = NM.CustomMessagingManager;
             if (cmm != null)
             {
-                cmm.RegisterNamedMessageHandler("wtt", OnNamedMessage);
+                cmm.RegisterNamedMessageHandler(Wire.Channel, OnNamedMessage);
                 s_HandlerRegistered = true;
             }
             MenuBots.Stop();
@@ -329,7 +329,7 @@ namespace WeTank
             try
             {
                 if (s_HandlerRegistered && NM != null && NM.CustomMessagingManager != null)
-                    NM.CustomMessagingManager.UnregisterNamedMessageHandler("wtt");
+                    NM.CustomMessagingManager.UnregisterNamedMessageHandler(Wire.Channel);
             }
             catch (Exception) { }
             s_HandlerRegistered = false;
