@@ -90,7 +90,7 @@ namespace WeTank
             }
             if (version != 7)
             {
-                Reject(response, $"Version mismatch: the host runs v{7}, you run v{version}. Everyone needs the same build.");
+                Reject(response, $"Version mismatch: the host runs v7, you run v{version}. Everyone needs the same build.");
                 return;
             }
             if (!hostItself)
@@ -102,7 +102,7 @@ namespace WeTank
                 }
                 if (s_State.HumanCount >= 4)
                 {
-                    Reject(response, $"The game is full ({4} players max).");
+                    Reject(response, "The game is full (4 players max).");
                     return;
                 }
                 // Make room for a human by dropping a bot.
